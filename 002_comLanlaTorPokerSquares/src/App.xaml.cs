@@ -130,7 +130,7 @@ namespace com.LanlaTor.PokerSquares
                     }
                 }
                 MessagingCenter.Send<string, NotifyBody>("PushReceived", "PushReceived", notifyBody);
-                if (notifyBody.NotifyBodyType == NotifyBodyEnum.RefreshGame) return null; // Dont show notification for this messagebody
+                if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate) return null; // Dont show notification for this messagebody
                 return notification;
             }
             catch (Exception ex)
@@ -156,7 +156,7 @@ namespace com.LanlaTor.PokerSquares
                 body = result.notification.body; // Body
                 notifyBody = OneSignalHelper.NotifyBodyFromData(result.notification.additionalData);
 
-                if (notifyBody.NotifyBodyType == NotifyBodyEnum.RefreshGame)
+                if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate)
                     Globals.GameUpdatedGameId = notifyBody.Id;                
             }
             catch (Exception ex)

@@ -56,9 +56,7 @@ namespace com.LanlaTor.PokerSquares
                     }
                     catch (Exception ex)
                     {
-                        // The tracking task is not awaited. A failure inside TrackException does
-                        // not reach the command.
-                        _ = SharedHelper.TrackException(ex);
+                        SharedHelper.TrackException(ex);
                     }
                     return;
                 })

@@ -158,7 +158,7 @@ namespace com.LanlaTor.PokerSquares
                 Globals.App.OnSleepEvent += OnSleep;
 
                 // Refresh and resign are hidden for games that are already ended or resigned.
-                gameEnded = (game.GameStatus == GameStatus.Ended || game.GameStatus == GameStatus.Resigned);
+                gameEnded = (game.GameStatus == GameStatus.Completed || game.GameStatus == GameStatus.PlayerResigned);
 
                 // Set click event to back image
                 imgBack.GestureRecognizers.Add(new TapGestureRecognizer()
@@ -211,7 +211,7 @@ namespace com.LanlaTor.PokerSquares
                     NotifyBody notifyBody = arg;
                     try
                     {
-                        if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameReload)
+                        if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate)
                         {
                             // Only pushes for this game trigger a reload.
                             if (notifyBody.Id != null && notifyBody.Id == game.Id)
@@ -233,7 +233,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -273,7 +273,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -300,7 +300,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -331,7 +331,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -364,7 +364,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         // Polling only happens while waiting for the opponent and no request is in
                         // flight.
-                        if (game != null && game.PlayerTurn != Player.TheUser)
+                        if (game != null && game.PlayerTurn != Player.You)
                             Update();
                     }
                     // Returning the flag keeps the timer repeating until RunUpdateTimer(false)
@@ -399,7 +399,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -431,7 +431,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
                 return false;
             }
         }
@@ -541,7 +541,7 @@ namespace com.LanlaTor.PokerSquares
                         NextCardInfos = new List<SelectedNextCardInfo>();
                         // Single games show a face-down card next to the one dealt card;
                         // multi-card games show every dealt card, each tappable.
-                        if (game.GameType == enumPokerSquaresGameType.Single)
+                        if (game.GameType == enumPokerSquaresGameType.Classic)
                         {
                             #region skinny
 
@@ -686,13 +686,13 @@ namespace com.LanlaTor.PokerSquares
                     }
                     catch (Exception ex)
                     {
-                        SharedHelper.TrackException(ex, null);
+                        SharedHelper.TrackException(ex);
                     }
                 });
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -785,7 +785,7 @@ namespace com.LanlaTor.PokerSquares
                         slContent.Children.Add(slNextCardAndTurn);
 
                         NextCardInfos = new List<SelectedNextCardInfo>();
-                        if (game.GameType == enumPokerSquaresGameType.Single)
+                        if (game.GameType == enumPokerSquaresGameType.Classic)
                         {
                             #region skinny
                             Image imgSkinnyBack = new Image()
@@ -919,19 +919,19 @@ namespace com.LanlaTor.PokerSquares
                     }
                     catch (Exception ex)
                     {
-                        SharedHelper.TrackException(ex, null);
+                        SharedHelper.TrackException(ex);
                     }
                 });
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
         private StackLayout CreateTopLayout()
         {
-            this.gameEnded = (this.game.GameStatus == GameStatus.Ended || this.game.GameStatus == GameStatus.Resigned);
+            this.gameEnded = (this.game.GameStatus == GameStatus.Completed || this.game.GameStatus == GameStatus.PlayerResigned);
 
             //
             // StackLayout
@@ -1077,7 +1077,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -1088,7 +1088,7 @@ namespace com.LanlaTor.PokerSquares
                 slMain.IsVisible = true;
                 // The view scrolls to the user's grid only in portrait, where the grids are
                 // stacked in a scroll view, and only on the user's turn.
-                if (Globals.Settings.AutoScrollToPlayerTable && game.PlayerTurn == Player.TheUser && Globals.IsOrientationPortrait)
+                if (Globals.Settings.AutoScrollToPlayerTable && game.PlayerTurn == Player.You && Globals.IsOrientationPortrait)
                 {
                     Device.StartTimer(new TimeSpan(0, 0, 0, 0, 2000), OnScrollTablesYour);
                 }
@@ -1096,7 +1096,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
                 return false;
             }
         }
@@ -1131,9 +1131,9 @@ namespace com.LanlaTor.PokerSquares
         {
             // LastCard and Placing are the states in which a move is expected; Resigned names the
             // player whose turn it was as the one who resigned.
-            if (gameData.GameStatus == GameStatus.LastCard || gameData.GameStatus == GameStatus.Placing)
+            if (gameData.GameStatus == GameStatus.GameStarted || gameData.GameStatus == GameStatus.Playing)
             {
-                if (gameData.PlayerTurn == Player.TheUser)
+                if (gameData.PlayerTurn == Player.You)
                 {
                     return StringResources.YourTurn + "!";
                 }
@@ -1144,9 +1144,9 @@ namespace com.LanlaTor.PokerSquares
                     return game.OpponentUsername + (game.OpponentUsername.ToLower().EndsWith("s") ? "" : "s") + " " + StringResources.Turn.ToLower() + "!";
                 }
             }
-            else if (gameData.GameStatus == GameStatus.Ended)
+            else if (gameData.GameStatus == GameStatus.Completed)
             {
-                if (gameData.PlayerVinner == Player.TheUser)
+                if (gameData.PlayerVinner == Player.You)
                 {
                     return StringResources.You + " " + StringResources.Won.ToLower() + "!";
                 }
@@ -1159,9 +1159,9 @@ namespace com.LanlaTor.PokerSquares
                     return StringResources.Draw + "!";
                 }
             }
-            else if (gameData.GameStatus == GameStatus.Resigned)
+            else if (gameData.GameStatus == GameStatus.PlayerResigned)
             {
-                if (gameData.PlayerTurn == Player.TheUser)
+                if (gameData.PlayerTurn == Player.You)
                 {
                     return StringResources.You + " " + StringResources.Resigned.ToLower() + "!";
                 }
@@ -1252,14 +1252,14 @@ namespace com.LanlaTor.PokerSquares
                             // the opponent's last card while it is the user's turn, or the user's
                             // own last card while waiting. The server's LastPositionX is compared
                             // with the grid column index y and LastPositionY with the row index x.
-                            if ((opponentTable && gameData.PlayerTurn == Player.TheUser) || (!opponentTable && gameData.PlayerTurn != Player.TheUser))
+                            if ((opponentTable && gameData.PlayerTurn == Player.You) || (!opponentTable && gameData.PlayerTurn != Player.You))
                             {
                                 if (gameData.LastPositionX == y && gameData.LastPositionY == x)
                                 {
                                     image.Scale = 0.85;
                                     LastPlacedImg = image;
 
-                                    if (!opponentTable && gameData.PlayerTurn != Player.TheUser)
+                                    if (!opponentTable && gameData.PlayerTurn != Player.You)
                                     {
                                         LastSelectedImg = image;
                                     }
@@ -1285,7 +1285,7 @@ namespace com.LanlaTor.PokerSquares
 
                             // Only empty cells in the user's own table accept taps, and only while
                             // a card is being placed.
-                            if (!opponentTable && (gameData.GameStatus == GameStatus.LastCard || gameData.GameStatus == GameStatus.Placing))
+                            if (!opponentTable && (gameData.GameStatus == GameStatus.GameStarted || gameData.GameStatus == GameStatus.Playing))
                             {
                                 image.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(CardPosition_Tapped), CommandParameter = new object[] { image, y, xx } });
                             }
@@ -1352,7 +1352,7 @@ namespace com.LanlaTor.PokerSquares
                 int x = (int)((object[])param)[1];
                 int y = (int)((object[])param)[2];
 
-                if (!UserInput || IsWorking || gameData.PlayerTurn != Player.TheUser)
+                if (!UserInput || IsWorking || gameData.PlayerTurn != Player.You)
                 {
                     return;
                 }
@@ -1408,7 +1408,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -1420,7 +1420,7 @@ namespace com.LanlaTor.PokerSquares
 
                 // In multi-card games every dealt card is reset to normal and only the tapped one
                 // is shrunk to mark the selection.
-                if (game.GameType == enumPokerSquaresGameType.Multi)
+                if (game.GameType == enumPokerSquaresGameType.Battle)
                 {
                     foreach (SelectedNextCardInfo nextCardInfo in NextCardInfos)
                     {
@@ -1434,7 +1434,7 @@ namespace com.LanlaTor.PokerSquares
 
                 // Tapping a dealt card while a preview is on the grid takes the preview back: the
                 // cell returns to empty and the card is shown as available again.
-                if (LastSelectedImg != null && UserInput && !IsWorking && (gameData.PlayerTurn == Player.TheUser))
+                if (LastSelectedImg != null && UserInput && !IsWorking && (gameData.PlayerTurn == Player.You))
                 {
                     LastSelectedImg.Source = Globals.ImageHelper.GetEmptyCard();
                     LastSelectedImg.Scale = 1;
@@ -1446,7 +1446,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
                 return;
             }
         }
@@ -1477,7 +1477,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
                 return true;
             }
         }
@@ -1501,7 +1501,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         this.UpdateGameLayout(data);
 
-                        if (!Globals.Settings.HowToPlaceCardShown && data.GameStatus == GameStatus.Placing)
+                        if (!Globals.Settings.HowToPlaceCardShown && data.GameStatus == GameStatus.Playing)
                         {
                             DisplayAlertUi(StringResources.HowToPlay, StringResources.HowToPlaceCardInfo, StringResources.Ok);
 
@@ -1572,7 +1572,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
             finally
             {
@@ -1629,7 +1629,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -1663,7 +1663,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -1701,7 +1701,7 @@ namespace com.LanlaTor.PokerSquares
                         // A fresh layout starts with no selected card; input is enabled only when
                         // it is the user's turn.
                         this.SelectedNextCardInfo = null;
-                        if (game.PlayerTurn == Player.TheUser)
+                        if (game.PlayerTurn == Player.You)
                         {
                             this.UserInput = true;
 
@@ -1709,7 +1709,7 @@ namespace com.LanlaTor.PokerSquares
                     }
                     catch (Exception ex)
                     {
-                        SharedHelper.TrackException(ex, null);
+                        SharedHelper.TrackException(ex);
                         throw;
                     }
                 }
@@ -1727,7 +1727,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         try
                         {
-                            if (gameUpdate.GameStatus == GameStatus.Ended)
+                            if (gameUpdate.GameStatus == GameStatus.Completed)
                             {
                                 // set unusable image
                                 if (this.SelectedNextCardInfo?.Image != null)
@@ -1737,13 +1737,13 @@ namespace com.LanlaTor.PokerSquares
                             }
                             else
                             {
-                                if (this.game.GameType == enumPokerSquaresGameType.Single)
+                                if (this.game.GameType == enumPokerSquaresGameType.Classic)
                                 {
                                     // Set new next card
                                     this.SelectedNextCardInfo.Image.Source = Globals.ImageHelper.GetCard(gameUpdate.NextCard.Code);
                                     this.SelectedNextCardInfo.Card = gameUpdate.NextCard;
                                 }
-                                else if (this.game.GameType == enumPokerSquaresGameType.Multi)
+                                else if (this.game.GameType == enumPokerSquaresGameType.Battle)
                                 {
                                     // Walks the dealt-card slots from the last down to the first
                                     // so that removing entries from NextCardInfos does not shift
@@ -1807,7 +1807,7 @@ namespace com.LanlaTor.PokerSquares
 
                             // When the turn has passed back to the user, the opponent's newly
                             // placed card is drawn into the opponent grid and input is re-enabled.
-                            if (gameUpdate.PlayerTurn == Player.TheUser)
+                            if (gameUpdate.PlayerTurn == Player.You)
                             {
                                 if (LastSelectedImg != null)
                                 {
@@ -1863,7 +1863,7 @@ namespace com.LanlaTor.PokerSquares
                                 }
                                 // The re-invite prompt only appears once, when the game ended with
                                 // the user's final move as detected in CardPosition_Tapped.
-                                if (gameUpdate.GameStatus == GameStatus.Ended && ShowReinviteMenu)
+                                if (gameUpdate.GameStatus == GameStatus.Completed && ShowReinviteMenu)
                                 {
                                     imgMenu.IsVisible = true;
                                     ShowReInviteMenu();
@@ -1931,7 +1931,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -1970,7 +1970,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 
@@ -2024,7 +2024,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
             {
-                SharedHelper.TrackException(ex, null);
+                SharedHelper.TrackException(ex);
             }
         }
 

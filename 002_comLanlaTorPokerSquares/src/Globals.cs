@@ -57,7 +57,7 @@ namespace com.LanlaTor.PokerSquares
 
         #endregion Constants
         internal static DroMyGames MyGames = null;
-        public static Rules DefaultRule = Rules.Standard;
+        public static Rules DefaultRule = Rules.American;
         public static int UserId = -1;
         private static Settings m_Settings = null;
         public static Settings Settings

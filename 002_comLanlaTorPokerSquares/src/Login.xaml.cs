@@ -38,7 +38,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 			}
 		}
 		#endregion
@@ -53,7 +53,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 			}
 		}
 		#endregion
@@ -162,7 +162,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
                 CreateLayoutLogin();
 			}
 
@@ -191,7 +191,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
                 CreateLayoutLogin();
 			}
 
@@ -239,7 +239,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 				return true;
 			}
 		}
@@ -501,7 +501,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 			}
 		}
 
@@ -513,7 +513,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 			}
 		}
 
@@ -689,7 +689,7 @@ namespace com.LanlaTor.PokerSquares
 			}
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
 			}
 		}
 
@@ -724,7 +724,7 @@ namespace com.LanlaTor.PokerSquares
             }
 			catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
                 EnableButtons(true);
             }
 		}
@@ -781,7 +781,7 @@ namespace com.LanlaTor.PokerSquares
             }
             catch (Exception ex)
 			{
-				SharedHelper.TrackException(ex, null);
+				SharedHelper.TrackException(ex);
                 EnableButtons(true);
             }
 		}

@@ -63,7 +63,7 @@ namespace com.LanlaTor.PokerSquares
 
                         try
                         {
-                            if (notifyBody.NotifyBodyType == NotifyBodyEnum.IsMyTurn || notifyBody.NotifyBodyType == NotifyBodyEnum.NewInvitation)
+                            if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate || notifyBody.NotifyBodyType == NotifyBodyEnum.GameInvitation)
                             {
                                 Device.BeginInvokeOnMainThread(UpdateFromPush);
                             }
@@ -481,8 +481,8 @@ namespace com.LanlaTor.PokerSquares
 
                 //YOUR TURN
                 List<DroMyGame> gamesYourTurn = Globals.MyGames.Games
-                    .Where(x => x.PlayerTurn == Player.Player1)
-                    .Where(x => x.GameStatus == GameStatus.Created || x.GameStatus == GameStatus.Started)
+                    .Where(x => x.PlayerTurn == Player.You)
+                    .Where(x => x.GameStatus == GameStatus.GameStarted || x.GameStatus == GameStatus.Playing)
                     .OrderByDescending(x => x.LastActivity).ToList();
                 slYourTurn.IsVisible = gamesYourTurn.Any();
                 slYourTurnContent.Children.Clear();
@@ -504,8 +504,8 @@ namespace com.LanlaTor.PokerSquares
 
                 //Opponent TURN
                 List<DroMyGame> gamesOpponentTurn = Globals.MyGames.Games
-                    .Where(x => x.PlayerTurn == Player.Player2)
-                    .Where(x => x.GameStatus == GameStatus.Created || x.GameStatus == GameStatus.Started)
+                    .Where(x => x.PlayerTurn == Player.Opponent)
+                    .Where(x => x.GameStatus == GameStatus.GameStarted || x.GameStatus == GameStatus.Playing)
                     .OrderByDescending(x => x.LastActivity).ToList();
                 slOpponentTurn.IsVisible = gamesOpponentTurn.Any();
                 slOpponentTurnContent.Children.Clear();
@@ -524,7 +524,7 @@ namespace com.LanlaTor.PokerSquares
 
                 //INVITATIONS
                 List<DroMyGame> gamesInvitation = Globals.MyGames.Games
-                    .Where(x => x.GameStatus == GameStatus.InviteSent)
+                    .Where(x => x.GameStatus == GameStatus.Invitations)
                     .OrderByDescending(x => x.LastActivity).ToList();
                 slInvitations.IsVisible = gamesInvitation.Any();
                 slInvitationsContent.Children.Clear();
@@ -546,7 +546,7 @@ namespace com.LanlaTor.PokerSquares
 
                 //WAITING FOR OPPONENT
                 List<DroMyGame> gamesWaitingFor = Globals.MyGames.Games
-                    .Where(x => x.GameStatus == GameStatus.NotStarted)
+                    .Where(x => x.GameStatus == GameStatus.WaitingForOpponent)
                     .OrderByDescending(x => x.LastActivity).ToList();
                 slWaitingForOpponent.IsVisible = gamesWaitingFor.Any();
                 slWaitingForOpponentContent.Children.Clear();
@@ -565,7 +565,7 @@ namespace com.LanlaTor.PokerSquares
 
                 //Completed games
                 List<DroMyGame> gamesComplete = Globals.MyGames.Games.Where(x => x.LastActivity > Globals.Settings.RemoveCompletedGames)
-                    .Where(x => x.GameStatus == GameStatus.Vinner || x.GameStatus == GameStatus.Resigned)
+                    .Where(x => x.GameStatus == GameStatus.Completed || x.GameStatus == GameStatus.PlayerResigned)
                     .OrderByDescending(x => x.LastActivity).ToList();
                 slCompletedGames.IsVisible = gamesComplete.Any();
                 slCompletedGamesContent.Children.Clear();
@@ -761,7 +761,7 @@ namespace com.LanlaTor.PokerSquares
             {
                 Command = new Command(o =>
                 {
-                    if (game.PlayerTurn == Player.Player1)
+                    if (game.PlayerTurn == Player.You)
                     {
                         ShowMenuAcceptInvitation(game);
                     }
@@ -866,7 +866,7 @@ namespace com.LanlaTor.PokerSquares
             };
             // Games still waiting for an opponent cannot be opened. For the other games, a tap is
             // ignored while a request is running.
-            if (game.GameStatus != GameStatus.NotStarted)
+            if (game.GameStatus != GameStatus.WaitingForOpponent)
             {
                 slMainGame.GestureRecognizers.Add(new TapGestureRecognizer
                 {
@@ -903,7 +903,7 @@ namespace com.LanlaTor.PokerSquares
 
             // Games still waiting for an opponent have no opponent yet, so the opponent line is
             // left out.
-            if (game.GameStatus != GameStatus.NotStarted)
+            if (game.GameStatus != GameStatus.WaitingForOpponent)
             {
                 slMainGameContent.Children.Add(new Label
                 {
@@ -973,19 +973,19 @@ namespace com.LanlaTor.PokerSquares
         /// </summary>
         private string LastGameEvent(DroMyGame game)
         {
-            if(game.GameStatus == GameStatus.NotStarted)
+            if(game.GameStatus == GameStatus.WaitingForOpponent)
             {
                 return StringResources.WaitingforOpponent + "...";
             }
-            else if (game.GameStatus == GameStatus.Created)
+            else if (game.GameStatus == GameStatus.GameStarted)
             {
                 return StringResources.GameStarted;
             }
-            else if (game.GameStatus == GameStatus.Started)
+            else if (game.GameStatus == GameStatus.Playing)
             {
                 // In a started game, the last event was made by whoever is not on turn. If it is
                 // the local user's turn, the opponent made the last move.
-                if (game.PlayerTurn == Player.Player1)
+                if (game.PlayerTurn == Player.You)
                 {
                     return game.OpponentUsername + " " + game.LastEvent;
                 }
@@ -994,13 +994,13 @@ namespace com.LanlaTor.PokerSquares
                     return StringResources.You + " " + game.LastEvent;
                 }
             }
-            else if (game.GameStatus == GameStatus.Vinner)
+            else if (game.GameStatus == GameStatus.Completed)
             {
-                if (game.PlayerVinner == Player.Player1)
+                if (game.PlayerVinner == Player.You)
                 {
                     return StringResources.You + " " + StringResources.Won.ToLower() + "!";
                 }
-                else if (game.PlayerVinner == Player.Player2)
+                else if (game.PlayerVinner == Player.Opponent)
                 {
                     return game.OpponentUsername + " " + StringResources.Won.ToLower() + "!";
                 }
@@ -1009,11 +1009,11 @@ namespace com.LanlaTor.PokerSquares
                     return StringResources.Draw.ToLower() + "!";
                 }
             }
-            else if (game.GameStatus == GameStatus.Resigned)
+            else if (game.GameStatus == GameStatus.PlayerResigned)
             {
                 // In a resigned game, the winner is the player who did not resign. So if the local
                 // user won, the opponent resigned.
-                if (game.PlayerVinner == Player.Player1)
+                if (game.PlayerVinner == Player.You)
                 {
                     return game.OpponentUsername + " " + StringResources.Resigned.ToLower() + "!";
                 }

@@ -31,9 +31,8 @@ namespace com.LanlaTor.PokerSquares.Classes
             LastPushNotification = null;
             SoundNotification = true;
             HowToPlaceCardShown = false;
-            // The constructor runs during deserialization as well. UniqueId is always empty at
-            // this point, so each call writes a new id to disk. This includes calls from the
-            // fallbacks in Load.
+            // UniqueId is always empty at this point, so each call writes a new id to disk. This
+            // includes calls from the fallbacks in Load; loading a saved file runs no constructor.
             if (string.IsNullOrWhiteSpace(UniqueId)) { UniqueId = Guid.NewGuid().ToString(); Save(); }
         }
 

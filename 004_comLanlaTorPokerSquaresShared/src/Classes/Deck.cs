@@ -6,8 +6,6 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
     using System.Runtime.Serialization;
     using System.Linq;
 
-    public enum CardColor { Spades, Clubs, Hearts, Diamonds };
-
     [DataContract]
     public class Deck
     {

@@ -13,6 +13,6 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
     /// </summary>
     public enum Rules
     {
-        American, English
+        American, English, enableCrissCross
     }
 }

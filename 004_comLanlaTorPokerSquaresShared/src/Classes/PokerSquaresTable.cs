@@ -5,23 +5,6 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
     using System.Runtime.Serialization;
     using System.Linq;
 
-    public enum Rules { American, English };
-    public enum Player { Me, Opponent };
-
-    public enum enumPokerHand
-    {
-        Nothing,
-        Pair,
-        TwoPair,
-        ThreeOfAKind,
-        Straight,
-        Flush,
-        FullHouse,
-        FourOfAKind,
-        StraightFlus,
-        RoyalFlush
-    };
-
     [DataContract]
     public class PokerSquaresTable
     {

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace com.LanlaTor.PokerSquares.Shared.Classes
 {
-    public class SharedHelper
+    public static class SharedHelper
     {
         #region Text conversion
         public static string GetString(byte[] bytes)
@@ -165,7 +165,7 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
         /// <summary>
         /// Reporting must never throw back into the caller, so every failure is caught and dropped.
         /// </summary>
-        public static void TrackException(Exception ex, Dictionary<string, string> properties = null)
+        public static void TrackException(this Exception ex, Dictionary<string, string> properties = null)
         {
             try
             {

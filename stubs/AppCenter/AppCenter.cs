@@ -1,0 +1,43 @@
+// Stand-in for Microsoft.AppCenter, .Analytics and .Crashes: no analytics service can be had here,
+// so each event or error is written as one line to standard error.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        public static void Start(string appSecret, params Type[] services)
+        {
+            Console.Error.WriteLine("AppCenter: started " + string.Join(", ", services.Select(s => s.Name)));
+        }
+
+        internal static string Format(IDictionary<string, string> properties)
+        {
+            return properties == null ? "" : string.Join(", ", properties.Select(p => p.Key + "=" + p.Value));
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public static class Analytics
+    {
+        public static void TrackEvent(string name, IDictionary<string, string> properties = null)
+        {
+            Console.Error.WriteLine("AppCenter event: " + name + " " + AppCenter.Format(properties));
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public static class Crashes
+    {
+        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
+        {
+            Console.Error.WriteLine("AppCenter error: " + exception.GetType().Name + ": " + exception.Message + " " + AppCenter.Format(properties));
+        }
+    }
+}
