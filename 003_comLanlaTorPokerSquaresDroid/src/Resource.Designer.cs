@@ -10,5 +10,17 @@ namespace com.LanlaTor.PokerSquares.Droid {
         static Resource() {
             global::Android.Runtime.ResourceIdManager.UpdateIdValues();
         }
+
+        public partial class Style
+        {
+            static Style()
+            {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+
+            private Style()
+            {
+            }
+        }
     }
 }
