@@ -340,7 +340,7 @@ namespace com.LanlaTor.PokerSquares
                     // Popping to root first keeps the old pages out of the stack under the login
                     // page.
                     await Navigation.PopToRootAsync();
-                    await Navigation.PushAsync(new Login());
+                    await Application.Current.MainPage.Navigation.PushAsync(new Login());
                 }
             }
             catch (Exception ex)

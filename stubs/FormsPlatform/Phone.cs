@@ -430,6 +430,8 @@ namespace FormsPlatform
         #endregion
 
         #region Console
+        readonly object m_PrintLock = new object();
+
         /// <summary>
         /// The program's own run: commands from input, the screen printed whenever it changes once
         /// the loop is idle; ends when the app closes or the input does.
@@ -449,15 +451,15 @@ namespace FormsPlatform
                 while (!IsClosed)
                 {
                     Thread.Sleep(200);
-                    lock (output) if (m_Loop.IsIdle(Quiet)) Print();
+                    lock (m_PrintLock) if (m_Loop.IsIdle(Quiet)) Print();
                 }
             }) { IsBackground = true };
-            lock (output) Print();
+            lock (m_PrintLock) Print();
             printer.Start();
             string line;
             while (!IsClosed && (line = input.ReadLine()) != null)
             {
-                lock (output)
+                lock (m_PrintLock)
                 {
                     output.WriteLine("> " + line);
                     try { Invoke(() => Execute(line)); }
@@ -542,8 +544,32 @@ namespace FormsPlatform
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync() : null;
         }
 
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
-        public void OpenUriAction(Uri uri) => Console.WriteLine("(opens " + uri + ")");
+        /// <summary>The app's own storage (the image cache): a folder under the temp folder.</summary>
+        class Storage : IIsolatedStorageFile
+        {
+            static readonly string Root = Path.Combine(Path.GetTempPath(), "pokersquares-phone");
+            static string Full(string path) => Path.Combine(Root, path);
+            public Task CreateDirectoryAsync(string path) { Directory.CreateDirectory(Full(path)); return Task.CompletedTask; }
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTime(Full(path))));
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+                return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+            }
+        }
+
+        public IIsolatedStorageFile GetUserStoreForApplication() => new Storage();
+        /// <summary>The links the app opened in the browser.</summary>
+        public List<Uri> Opened { get; } = new List<Uri>();
+
+        public void OpenUriAction(Uri uri)
+        {
+            Opened.Add(uri);
+            Console.WriteLine("(opens " + uri + ")");
+        }
         public void QuitApplication() => Quit();
         #endregion
     }
