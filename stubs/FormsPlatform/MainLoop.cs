@@ -18,10 +18,13 @@ namespace FormsPlatform
 
         public bool IsIdle(TimeSpan quiet) => m_Queue.Count == 0 && DateTime.Now - LastWork >= quiet;
 
-        public override void Post(SendOrPostCallback d, object state)
+        public override void Post(SendOrPostCallback d, object state) => TryPost(d, state);
+
+        /// <summary>False once the loop has ended: nothing runs after the app has closed.</summary>
+        bool TryPost(SendOrPostCallback d, object state)
         {
-            try { m_Queue.Add((d, state)); }
-            catch (InvalidOperationException) { } // the loop has ended
+            try { m_Queue.Add((d, state)); return true; }
+            catch (InvalidOperationException) { return false; }
         }
 
         /// <summary>Marks work that only looks at the screen, so it leaves the loop idle.</summary>
@@ -37,8 +40,8 @@ namespace FormsPlatform
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {
-                Post(_ => { try { d(state); } catch (Exception ex) { error = ex; } finally { done.Set(); } }, state == Look ? Look : null);
-                done.Wait();
+                if (TryPost(_ => { try { d(state); } catch (Exception ex) { error = ex; } finally { done.Set(); } }, state == Look ? Look : null))
+                    done.Wait();
             }
             if (error != null)
                 throw error;

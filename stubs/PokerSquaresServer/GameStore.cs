@@ -137,7 +137,7 @@ namespace PokerSquaresServer
         }
 
         /// <summary>The password goes only to the user's own account pages.</summary>
-        DeoUserInfo Info(User user, bool withPassword) => new DeoUserInfo { Id = user.Id, Ok = true, Username = user.Username, Email = user.Email, Password = withPassword ? user.Password : null, ImageUrl = user.ImageUrl };
+        DeoUserInfo Info(User user, bool withPassword) => new DeoUserInfo { Id = user.Id, Ok = true, Username = user.Username, Email = user.Email, Password = withPassword ? user.Password : null, ImageUrl = user.ImageUrl, DeviceType = user.DeviceType };
 
         DeoUserInfo GetUserInfo(int id)
         {
@@ -476,7 +476,7 @@ namespace PokerSquaresServer
                 AndroidDevices = Devices("Android"),
                 UwpDevices = Devices("UWP"),
                 IosDevices = Devices("iOS"),
-                RepetedPlayersPerc = gamesPerUser.Count == 0 ? 0 : Math.Round(100m * gamesPerUser.Count(n => n > 1) / gamesPerUser.Count, 1),
+                RepetedPlayersPerc = gamesPerUser.Count == 0 ? 0 : Math.Round((decimal)gamesPerUser.Count(n => n > 1) / gamesPerUser.Count, 4),
                 Last7JoinedUsers = people.OrderByDescending(u => u.Joined).Take(7).Select(u => Info(u, false)).ToList(),
                 Last7ActiveUsers = people.OrderByDescending(u => u.LastActive).Take(7).Select(u => Info(u, false)).ToList(),
             };

@@ -147,5 +147,118 @@ namespace PokerSquares.Tests
             using (var app = new AppSession(keepSettings: true))
                 app.WaitFor("<Create new user>");
         }
+
+        [Fact]
+        public void UpdateUserInfo_NewNameEmailAndPicture_ShownBackOnSettings()
+        {
+            var user = AppSession.NewUser();
+            var picture = Path.GetTempFileName();
+            File.WriteAllBytes(picture, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                OpenSettings(app);
+                app.WaitFor(user.Name + "@mail.example");
+                app.Tap("| Username |");
+                app.Tap("UnknownUser.png");
+                app.Do("file " + picture);
+                app.Type("Username", user.Name + "x");
+                app.Type("E-mail", user.Name + "x@mail.example");
+                app.Tap("<Update userinfo>");
+                app.Choose("OK");
+                Assert.Contains($"[2] {user.Id}.png | Username | {user.Name}x | E-mail | {user.Name}x@mail.example", app.WaitFor("== SettingsPage =="));
+            }
+            Assert.True(AppSession.CanLogIn(user.Name + "x", "secret1"));
+        }
+
+        [Fact]
+        public void ChangePassword_ChecksItsFieldsThenTheNewPasswordWorks()
+        {
+            var user = AppSession.NewUser();
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                OpenSettings(app);
+                app.Tap("Password | ");
+                app.Type("Old password", "secret1");
+                app.Tap("<Change password>");
+                Assert.Contains("Please complete all fields", app.Screen());
+                app.Choose("OK");
+                app.Do($"{app.FindAfter("Old password")} secret2");
+                app.Do($"{app.FindAfter("Old password") + 1} secret3");
+                app.Tap("<Change password>");
+                Assert.Contains("The passwords do not match", app.Screen());
+                app.Choose("OK");
+                app.Do($"{app.FindAfter("Old password") + 1} secret2");
+                app.Tap("<Change password>");
+                Assert.Contains("The password has been changed", app.WaitFor("ALERT"));
+            }
+            Assert.True(AppSession.CanLogIn(user.Name, "secret2"));
+            Assert.False(AppSession.CanLogIn(user.Name, "secret1"));
+            using (var app = new AppSession(keepSettings: true))
+                app.WaitFor("== MyGames ==");
+        }
+
+        [Fact]
+        public void Menu_HelpTop10StatisticsAndForTheDevUserDebugInfoAndServerStats()
+        {
+            var user = AppSession.NewUser();
+            AppSession.FinishedBotGame(user.Id);
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                app.Tap("menu.png");
+                Assert.DoesNotContain("Debug info", app.Screen());
+                app.Choose("Help");
+                Assert.Contains(app.Phone.Opened, u => u.AbsolutePath.EndsWith("Help.html"));
+
+                app.Tap("menu.png");
+                app.Choose("Top 10");
+                app.WaitFor(user.Name);
+                foreach (var list in new[] { "Win ratio", "Average scores", "Games played", "Top scores" })
+                {
+                    app.Tap("menu.png");
+                    app.Choose(list);
+                    Assert.Contains(list, app.WaitFor(user.Name));
+                }
+                app.Tap("back.png");
+
+                app.Tap("menu.png");
+                app.Choose("Statistics");
+                Assert.Contains("Games played:\n1\n", app.WaitFor("Games played:\n1"));
+            }
+
+            if (!AppSession.CanLogIn("devuser", "secret1"))
+                AppSession.NewUser("devuser", exactName: true);
+            using (var app = AppSession.LoggedIn("devuser"))
+            {
+                app.Tap("menu.png");
+                app.Choose("Debug info");
+                var screen = app.WaitFor("Log info:");
+                Assert.Contains("Version:\n1.0 (1)", screen);
+                Assert.Contains("1080x1920 - 3", screen);
+                Assert.Contains(": " + OneSignalSDK.Xamarin.OneSignal.Default.PushSubscriptionState.pushToken, screen);
+                app.Do("back");
+
+                app.Tap("menu.png");
+                app.Choose("Server stats");
+                app.WaitFor("devuser (Android)");
+            }
+        }
+
+        [Fact]
+        public void Back_OnLoginAndOnMyGames_ClosesTheApp()
+        {
+            using (var app = new AppSession())
+            {
+                app.WaitFor("<Create new user>");
+                app.Do("back");
+                Assert.True(app.Phone.IsClosed);
+            }
+            var user = AppSession.NewUser();
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                app.WaitFor("Tap New game to start a game.");
+                app.Do("back");
+                Assert.True(app.Phone.IsClosed);
+            }
+        }
     }
 }

@@ -49,11 +49,11 @@ namespace PokerSquares.Tests
 
         static WebApi Api() => new WebApi(Globals.BaseAddress, Globals.WebApiPassword, Globals.Salt, Globals.Auth);
 
-        /// <summary>A new user made straight on the server; e-mail is name@mail.example.</summary>
-        public static (int Id, string Name) NewUser(string prefix = "user", string password = "secret1")
+        /// <summary>A new user made straight on the server, its name the prefix and a random part; e-mail is name@mail.example.</summary>
+        public static (int Id, string Name) NewUser(string prefix = "user", string password = "secret1", bool exactName = false)
         {
             TestServer.Start();
-            var name = prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var name = exactName ? prefix : prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
             var reply = Api().PostDataEncAsync<DroMyGames>(UrlPokerSquares.NewUser,
                 new DtoNewUser { Username = name, Email = name + "@mail.example", Password = password }).GetAwaiter().GetResult();
             return (reply.Id, name);
