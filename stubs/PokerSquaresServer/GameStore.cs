@@ -196,6 +196,9 @@ namespace PokerSquaresServer
         #region Games
         static Player From(int? side, int viewer) => side == null ? Player.None : side == viewer ? Player.You : Player.Opponent;
 
+        /// <summary>Whose turn it is; in a resigned game, who resigned; none once completed.</summary>
+        static Player TurnOf(Game game, int viewer) => game.Status == GameStatus.Completed ? Player.None : From(game.Turn, viewer);
+
         DroMyGames MyGames(int userId, string message = null)
         {
             var user = FindUser(userId);
@@ -220,7 +223,7 @@ namespace PokerSquaresServer
                     OpponentImage = opponent?.ImageUrl,
                     MyImage = user.ImageUrl,
                     GameStatus = game.Status,
-                    PlayerTurn = game.Finished ? Player.None : From(game.Turn, side),
+                    PlayerTurn = TurnOf(game, side),
                     MyScore = game.Score(side),
                     OpponentScore = game.Score(1 - side),
                     LastEvent = game.LastEvent,
@@ -261,7 +264,8 @@ namespace PokerSquaresServer
             if (FindUser(dto.InviterId) == null)
                 return Fail<DroMyGames>("Unknown user");
             var rules = dto.GameRules == Rules.English.ToString() ? Rules.English : Rules.American;
-            NewGame(dto.InviterId, m_Bot.Id, dto.GameType, GameStatus.GameStarted, rules);
+            // The bot opens (its card is down before this reply), so the player's last card ends the game.
+            NewGame(dto.InviterId, m_Bot.Id, dto.GameType, GameStatus.GameStarted, rules).Turn = 1;
             return MyGames(dto.InviterId);
         }
 
@@ -322,7 +326,7 @@ namespace PokerSquaresServer
                 GameStatus = game.Status,
                 LastPositionX = game.LastX,
                 LastPositionY = game.LastY,
-                PlayerTurn = game.Finished ? Player.None : From(game.Turn, side),
+                PlayerTurn = TurnOf(game, side),
                 PlayerVinner = game.Finished ? From(game.Winner, side) : Player.None,
                 LastActivity = game.LastActivity,
                 GameType = game.Type,
@@ -413,7 +417,8 @@ namespace PokerSquaresServer
             if (game.Finished)
                 return Fail<DroResponse>("The game is over");
             game.Status = GameStatus.PlayerResigned;
-            game.Winner = 1 - game.Side(dto.UserId);
+            game.Turn = game.Side(dto.UserId);
+            game.Winner = 1 - game.Turn;
             game.Ended = game.LastActivity = DateTime.Now;
             return new DroResponse { Ok = true, Id = game.Id };
         }

@@ -106,6 +106,13 @@ namespace PokerSquares.Tests
             }
         }
 
+        /// <summary>The user's newest game as the server gives it.</summary>
+        public static DroPokerSquaresGame GetGame(int userId, Phone phone = null)
+        {
+            var games = Api().PostDataEncAsync<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = userId }).GetAwaiter().GetResult();
+            return Api().PostDataEncAsync<DroPokerSquaresGame>(UrlPokerSquares.GetGame, new DtoGetGame { UserId = userId, GameId = games.Games.Max(g => g.Id) }).GetAwaiter().GetResult();
+        }
+
         public string Tap(string text) => Do("tap " + Find(text));
         public string Type(string placeholder, string text) => Do($"{Find(placeholder + ":")} {text}");
 
