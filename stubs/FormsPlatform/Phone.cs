@@ -347,7 +347,9 @@ namespace FormsPlatform
         {
             switch (element)
             {
-                case Label label: return label.Text ?? label.FormattedText?.ToString();
+                case Label label:
+                    var text = label.Text ?? label.FormattedText?.ToString();
+                    return text != null && Tappable(label) ? Number(label) + text : text;
                 case Image image:
                     var name = ImageName(image.Source);
                     return name != null && Tappable(image) ? Number(image) + name : name;

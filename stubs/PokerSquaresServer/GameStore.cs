@@ -226,7 +226,8 @@ namespace PokerSquaresServer
                     PlayerTurn = TurnOf(game, side),
                     MyScore = game.Score(side),
                     OpponentScore = game.Score(1 - side),
-                    LastEvent = game.LastEvent,
+                    LastEvent = game.Status != GameStatus.Invitations ? game.LastEvent
+                              : side == 1 ? $"{opponent.Username} invites you" : $"You invited {opponent.Username}",
                     PlayerVinner = game.Finished ? From(game.Winner, side) : Player.None,
                     GameType = game.Type,
                 });

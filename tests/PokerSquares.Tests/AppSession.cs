@@ -106,6 +106,24 @@ namespace PokerSquares.Tests
             }
         }
 
+        /// <summary>One request straight to the server, as another player's app would send it.</summary>
+        public static T Post<T>(string route, object dto) => Api().PostDataEncAsync<T>(route, dto).GetAwaiter().GetResult();
+
+        /// <summary>Pairs off games left waiting for a random opponent, so the next request waits.</summary>
+        public static void DrainWaiting(enumPokerSquaresGameType type)
+        {
+            while (true)
+            {
+                var user = NewUser("drain");
+                var games = Post<DroMyGames>(UrlPokerSquares.NewGameRequest, new DtoNewGame { UserId = user.Id, GameType = type });
+                if (games.Games.Single().GameStatus == GameStatus.WaitingForOpponent)
+                {
+                    Post<DroMyGames>(UrlPokerSquares.NewGameRequest, new DtoNewGame { UserId = NewUser("drain").Id, GameType = type });
+                    return;
+                }
+            }
+        }
+
         /// <summary>The user's newest game as the server gives it.</summary>
         public static DroPokerSquaresGame GetGame(int userId, Phone phone = null)
         {

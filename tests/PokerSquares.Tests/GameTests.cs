@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using com.LanlaTor.PokerSquares.Shared.Classes;
 using System.Linq;
 using System.Text.RegularExpressions;
 using com.LanlaTor.PokerSquares.Shared.DTO;
@@ -84,6 +86,135 @@ namespace PokerSquares.Tests
                 Assert.Equal(string.Join(" ", game.MyTable.ColumnScores), mine[5]);
                 app.Choose("No");
             }
+        }
+
+        static int Invite(int inviter, int invited, enumPokerSquaresGameType type = enumPokerSquaresGameType.Classic) =>
+            AppSession.Post<DroMyGames>(UrlPokerSquares.InviteUser, new DtoInviteUser { InviterId = inviter, InvitedId = invited, GameType = type }).Games.Max(g => g.Id);
+
+        static void Answer(int invitation, int user, bool accept) =>
+            AppSession.Post<DroMyGames>(UrlPokerSquares.InvitationResponse, new DtoInvitationResponse { InvitationId = invitation, UserId = user, Accept = accept });
+
+        [Fact]
+        public void MyGames_ListsEachSectionWithItsGames_AndRefreshes()
+        {
+            var me = AppSession.NewUser();
+            var inviter = AppSession.NewUser("inviter");
+            var other = AppSession.NewUser("other");
+            using (var app = AppSession.LoggedIn(me.Name))
+            {
+                Assert.Contains("Welcome", app.WaitFor("Tap New game to start a game."));
+                Invite(inviter.Id, me.Id);
+                Answer(Invite(me.Id, other.Id, enumPokerSquaresGameType.Battle), other.Id, true);
+                AppSession.Post<DroMyGames>(UrlPokerSquares.InviteBot, new DtoInviteUser { InviterId = me.Id, GameType = enumPokerSquaresGameType.Classic });
+                AppSession.FinishedBotGame(me.Id);
+                AppSession.DrainWaiting(enumPokerSquaresGameType.Battle);
+                AppSession.Post<DroMyGames>(UrlPokerSquares.NewGameRequest, new DtoNewGame { UserId = me.Id, GameType = enumPokerSquaresGameType.Battle });
+
+                app.Tap("refresh.png");
+                var screen = app.WaitFor("Completed games");
+                var sections = new[] { "Your turn", "Opponent's turn", "Invitations", "Waiting for opponent", "Completed games" };
+                Assert.Equal(sections, sections.OrderBy(x => screen.IndexOf(x + "\n")));
+                Assert.Matches(@"Your turn\n\[\d+\] UnknownUser.png \| Game with Bot \| Bot placed the \w+ of \w+ \| 0h \| Classic", screen);
+                Assert.Matches($@"Invitations\n\[\d+\] UnknownUser.png \| {inviter.Name} invites you \| 0h \| Classic", screen);
+                Assert.Matches($@"Opponent's turn\n\[\d+\] UnknownUser.png \| Game with {other.Name} \| Game started \| 0h \| Battle", screen);
+                Assert.Contains("Waiting for opponent...", screen);
+                Assert.Matches(@"Completed games\n\[\d+\] UnknownUser.png \| Game with Bot \| .* won!|Draw!", screen);
+            }
+        }
+
+        static void NewGame(AppSession app, string type, string how)
+        {
+            app.Tap("IconNew.png");
+            app.Choose(type);
+            app.Choose(how);
+        }
+
+        [Fact]
+        public void NewGame_ARandomOpponentStartsTheGameForBoth()
+        {
+            AppSession.DrainWaiting(enumPokerSquaresGameType.Classic);
+            var first = AppSession.NewUser("first");
+            var second = AppSession.NewUser("second");
+            using (var app = AppSession.LoggedIn(first.Name))
+            {
+                NewGame(app, "Classic", "Random opponent");
+                Assert.Contains("Waiting for opponent...", app.WaitFor("Waiting for opponent..."));
+            }
+            using (var app = AppSession.LoggedIn(second.Name))
+            {
+                NewGame(app, "Classic", "Random opponent");
+                Assert.Matches($@"Opponent's turn\n\[\d+\] UnknownUser.png \| Game with {first.Name} \| Game started", app.WaitFor("Game with " + first.Name));
+            }
+            using (var app = AppSession.LoggedIn(first.Name))
+                Assert.Matches($@"Your turn\n\[\d+\] UnknownUser.png \| Game with {second.Name} \| Game started", app.WaitFor("Game with " + second.Name));
+        }
+
+        [Fact]
+        public void NewGame_WithASearchedUserOrByEmail()
+        {
+            var me = AppSession.NewUser();
+            var friend = AppSession.NewUser("friend");
+            using (var app = AppSession.LoggedIn(me.Name))
+            {
+                NewGame(app, "Battle", "Search user");
+                app.WaitFor("== InviteSearchPage ==");
+                app.Type("Username", "fr");
+                Assert.DoesNotContain(friend.Name, app.Screen());
+                app.Type("Username", friend.Name.Substring(0, 9));
+                app.WaitFor(friend.Name);
+                app.Tap(friend.Name);
+                app.Choose("Yes");
+                Assert.Contains($"ALERT: Invitation {friend.Name} is invited", app.WaitFor("== MyGames =="));
+                app.Choose("OK");
+                Assert.Contains($"You invited {friend.Name}", app.WaitFor("Invitations"));
+
+                NewGame(app, "Classic", "Invite by e-mail");
+                app.WaitFor("== InviteByEmailPage ==");
+                app.Type("E-mail", "nobody@mail");
+                app.Tap("<Send invitation>");
+                Assert.Contains("Invalid e-mail address", app.Screen());
+                app.Choose("OK");
+                app.Type("E-mail", "nobody@mail.example");
+                app.Tap("<Send invitation>");
+                Assert.Contains("An invitation went to nobody@mail.example by mail", app.WaitFor("ALERT"));
+                app.Choose("OK");
+                NewGame(app, "Classic", "Invite by e-mail");
+                app.WaitFor("== InviteByEmailPage ==");
+                app.Type("E-mail", friend.Name + "@mail.example");
+                app.Tap("<Send invitation>");
+                app.Choose("OK");
+            }
+            var games = AppSession.Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = friend.Id }).Games;
+            Assert.Equal(new[] { enumPokerSquaresGameType.Battle, enumPokerSquaresGameType.Classic }, games.Select(g => g.GameType));
+            Assert.All(games, g => Assert.Equal((GameStatus.Invitations, Player.You), (g.GameStatus, g.PlayerTurn)));
+        }
+
+        [Fact]
+        public void Invitations_AcceptDeclineAndRemove()
+        {
+            var me = AppSession.NewUser();
+            var accepted = AppSession.NewUser("accepted");
+            var declined = AppSession.NewUser("declined");
+            var removed = AppSession.NewUser("removed");
+            Invite(accepted.Id, me.Id);
+            Invite(declined.Id, me.Id);
+            Invite(me.Id, removed.Id);
+            using (var app = AppSession.LoggedIn(me.Name))
+            {
+                app.WaitFor("Invitations");
+                app.Tap(accepted.Name);
+                app.Choose("Accept");
+                Assert.Matches($@"Your turn\n\[\d+\] UnknownUser.png \| Game with {accepted.Name}", app.WaitFor("Your turn\n"));
+                app.Tap(declined.Name);
+                app.Choose("Decline");
+                app.Tap(removed.Name);
+                app.Choose("Remove");
+                var screen = app.WaitFor("== MyGames ==");
+                Assert.DoesNotContain(declined.Name, screen);
+                Assert.DoesNotContain(removed.Name, screen);
+            }
+            Assert.Equal(GameStatus.GameStarted, AppSession.GetGame(accepted.Id).GameStatus);
+            Assert.Empty(AppSession.Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = removed.Id }).Games);
         }
     }
 }
