@@ -1559,6 +1559,7 @@ namespace com.LanlaTor.PokerSquares
                     {
 
                         DisplayAlertUi(StringResources.ResignedFromGame, data.Message, "OK");
+                        Globals.MyGames = null;
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             this.Navigation.PopAsync();
@@ -1689,6 +1690,9 @@ namespace com.LanlaTor.PokerSquares
                         this.game.PlayerTurn = gameData.PlayerTurn;
                         this.game.GameStatus = gameData.GameStatus;
 
+                        // A fresh layout starts with no selected card; input is enabled only when
+                        // it is the user's turn.
+                        this.SelectedNextCardInfo = null;
                         if (Globals.IsOrientationPortrait)
                         {
                             CreateGameLayoutPort();
@@ -1698,9 +1702,6 @@ namespace com.LanlaTor.PokerSquares
                             CreateGameLayoutLand();
                         }
 
-                        // A fresh layout starts with no selected card; input is enabled only when
-                        // it is the user's turn.
-                        this.SelectedNextCardInfo = null;
                         if (game.PlayerTurn == Player.You)
                         {
                             this.UserInput = true;

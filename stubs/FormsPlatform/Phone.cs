@@ -146,7 +146,7 @@ namespace FormsPlatform
             while (true)
             {
                 text = Invoke(Render, true);
-                if (IsClosed || (m_Loop.IsIdle(Quiet) && !m_Working) || DateTime.Now > until)
+                if (IsClosed || (m_Loop.IsIdle(Quiet) && !m_Working && m_TimersDue == 0) || DateTime.Now > until)
                     return text;
                 Thread.Sleep(50);
             }
@@ -283,7 +283,7 @@ namespace FormsPlatform
             notification.additionalData["NotifyBodyType"] = words[0];
             notification.additionalData["Id"] = words[1];
             notification.additionalData["Message"] = message;
-            var shown = OneSignal.Default.Deliver(notification);
+            var shown = OneSignal.Default.Deliver(notification, !m_Sleeping);
             if (shown != null)
                 m_LastShown = shown;
         }
@@ -482,11 +482,17 @@ namespace FormsPlatform
 
         public void BeginInvokeOnMainThread(Action action) => m_Loop.Post(_ => action(), null);
 
+        /// <summary>Timers not yet fired once: the screen is not settled until they have.</summary>
+        int m_TimersDue;
+
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
+            bool first = true;
+            Interlocked.Increment(ref m_TimersDue);
             timer = new Timer(_ => m_Loop.Post(__ =>
             {
+                if (first) { first = false; Interlocked.Decrement(ref m_TimersDue); }
                 if (!callback()) timer.Dispose();
             }, null), null, interval, interval);
         }

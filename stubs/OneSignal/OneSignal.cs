@@ -47,13 +47,14 @@ namespace OneSignalSDK.Xamarin.Core
         public void ClearOneSignalNotifications() { Shown.Clear(); }
 
         /// <summary>
-        /// A push arriving: each handler may replace it or return null to keep it from being
-        /// shown. Returns the notification shown, or null.
+        /// A push arriving. While the app is in focus each handler may replace it or return null
+        /// to keep it from being shown; otherwise it is shown as it is. Returns the notification
+        /// shown, or null.
         /// </summary>
-        public Notification Deliver(Notification notification)
+        public Notification Deliver(Notification notification, bool appInFocus)
         {
             var handlers = NotificationWillShow;
-            if (handlers != null)
+            if (handlers != null && appInFocus)
                 foreach (NotificationWillShowDelegate handler in handlers.GetInvocationList())
                     if (notification != null)
                         notification = handler(notification);

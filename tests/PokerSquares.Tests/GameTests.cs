@@ -31,7 +31,7 @@ namespace PokerSquares.Tests
         static string OpenGame(AppSession app, string text)
         {
             app.Tap(text);
-            return app.WaitFor("Your score:");
+            return app.WaitFor("turn!");
         }
 
         static void NewBotGame(AppSession app, string type)
@@ -215,6 +215,128 @@ namespace PokerSquares.Tests
             }
             Assert.Equal(GameStatus.GameStarted, AppSession.GetGame(accepted.Id).GameStatus);
             Assert.Empty(AppSession.Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = removed.Id }).Games);
+        }
+
+        [Fact]
+        public void BattleMove_ChooseOneOfTheDealtCardsThenPlaceIt()
+        {
+            var user = AppSession.NewUser();
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                NewBotGame(app, "Battle");
+                var screen = OpenGame(app, "Game with Bot");
+                var dealt = AppSession.GetGame(user.Id).NextCards.Select(c => c.Code).ToList();
+                Assert.Equal(3, dealt.Count);
+                Assert.Matches($@"\[\d+\] Size\d+_{dealt[0]}\.png\n\[\d+\] Size\d+_{dealt[1]}\.png\n\[\d+\] Size\d+_{dealt[2]}\.png\nYour turn!", screen);
+                Screen(app);
+                app.Tap($"_{dealt[1]}.png");
+                int cell = EmptyCell(app);
+                app.Do("tap " + cell);
+                app.Do("tap " + cell);
+                app.WaitFor("Bots turn!");
+                Assert.Equal(dealt[1], AppSession.GetGame(user.Id).MyTable.Table.Single(c => c != null).Code);
+            }
+        }
+
+        [Fact]
+        public void GameMenu_InviteTheOpponentToANewGameAndResign()
+        {
+            var me = AppSession.NewUser();
+            var other = AppSession.NewUser("other");
+            Answer(Invite(other.Id, me.Id), me.Id, true);
+            using (var app = AppSession.LoggedIn(me.Name))
+            {
+                OpenGame(app, "Game with " + other.Name);
+                Screen(app);
+                app.Tap("menu.png");
+                app.Choose($"Invite {other.Name} to a new game");
+                app.Choose("Yes");
+                app.Tap("menu.png");
+                app.Choose("Resign from game");
+                app.Choose("Yes");
+                app.WaitFor("ALERT: You resigned from the game");
+                app.Choose("OK");
+                Assert.Matches($@"Completed games\n\[\d+\] UnknownUser.png \| Game with {other.Name} \| You resigned!", app.WaitFor("You resigned!"));
+            }
+            using (var app = AppSession.LoggedIn(other.Name))
+            {
+                Assert.Matches($@"Completed games\n\[\d+\] UnknownUser.png \| Game with {me.Name} \| {me.Name} resigned!", app.WaitFor("resigned!"));
+                Assert.Contains($"{me.Name} invites you", app.Screen());
+            }
+        }
+
+        [Fact]
+        public void ZoomRotateAndBack()
+        {
+            var user = AppSession.NewUser();
+            using (var app = AppSession.LoggedIn(user.Name))
+            {
+                NewBotGame(app, "Classic");
+                var before = Regex.Match(OpenGame(app, "Game with Bot"), @"Size(\d+)_").Groups[1].Value;
+                Screen(app);
+                app.Tap("zoom.png");
+                var after = Regex.Match(app.Screen(), @"Size(\d+)_").Groups[1].Value;
+                Assert.NotEqual(before, after);
+
+                var landscape = app.Do("rotate");
+                Assert.Contains("== GamePage (landscape) ==", landscape);
+                Assert.DoesNotContain("zoom.png", landscape);
+                Assert.True(landscape.IndexOf("Bot score:") < landscape.IndexOf("Your score:"));
+                Assert.Equal(10, Regex.Matches(landscape, @"^(.*Size\d+_\w+\.png){5} \d+$", RegexOptions.Multiline).Count);
+                app.Do("rotate");
+
+                app.Do("back");
+                app.WaitFor("== MyGames ==");
+                Assert.Contains("Game with Bot", app.WaitFor("Game with Bot"));
+            }
+        }
+
+        [Fact]
+        public void Notifications_InFocusReloadQuietly_AndAnOpenedPushOpensItsGame()
+        {
+            var user = AppSession.NewUser();
+            var inviter = AppSession.NewUser("inviter");
+            var console = Console.Out;
+            var output = new StringWriter();
+            try
+            {
+                using (var app = AppSession.LoggedIn(user.Name))
+                {
+                    NewBotGame(app, "Classic");
+                    var gameId = AppSession.GetGame(user.Id).Id;
+                    Console.SetOut(output);
+
+                    Invite(inviter.Id, user.Id);
+                    app.Do($"notify GameInvitation {gameId + 1} You are invited");
+                    Assert.Contains($"{inviter.Name} invites you", app.WaitFor("Invitations"));
+                    Assert.Contains("(vibrates", output.ToString());
+                    Assert.Contains("(notification sound)", output.ToString());
+                    Assert.Contains("NOTIFICATION: Poker Squares: You are invited (open)", app.Screen());
+                    app.Do("open");
+
+                    OpenGame(app, "Game with Bot");
+                    int cell = EmptyCell(app);
+                    app.Do("tap " + cell);
+                    app.Do("tap " + cell);
+                    app.WaitFor("Bots turn!");
+                    app.Do($"notify GameUpdate {gameId} Your turn");
+                    app.WaitFor("Your turn!");
+                    Assert.DoesNotContain("NOTIFICATION", app.Screen());
+
+                    app.Do("back");
+                    app.WaitFor("== MyGames ==");
+                    app.Do("sleep");
+                    app.Do($"notify GameUpdate {gameId} Your turn");
+                    Assert.Contains("NOTIFICATION: Poker Squares: Your turn (open)", app.Screen());
+                    app.Do("open");
+                    app.WaitFor("== GamePage ==");
+                    Assert.Contains("Game with Bot", app.WaitFor("Your score:"));
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
     }
 }
