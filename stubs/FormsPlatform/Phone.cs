@@ -49,6 +49,7 @@ namespace FormsPlatform
         public Phone()
         {
             Current = this;
+            OneSignal.Restart();
             Device.PlatformServices = this;
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();

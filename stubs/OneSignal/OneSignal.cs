@@ -76,6 +76,9 @@ namespace OneSignalSDK.Xamarin
 {
     public static class OneSignal
     {
-        public static Core.OneSignalSDKInternal Default { get; } = new Core.OneSignalSDKInternal();
+        public static Core.OneSignalSDKInternal Default { get; private set; } = new Core.OneSignalSDKInternal();
+
+        /// <summary>The push service as a phone boots it: no handlers, nothing shown.</summary>
+        public static void Restart() => Default = new Core.OneSignalSDKInternal();
     }
 }

@@ -123,7 +123,7 @@ namespace PokerSquares.Tests
             AppSession.FinishedBotGame(user.Id);
             using (var app = AppSession.LoggedIn(user.Name))
             {
-                Assert.Contains("Completed games", app.WaitFor("won!"));
+                app.WaitFor("Completed games");
                 OpenSettings(app);
                 Assert.Contains($"| Username | {user.Name} | E-mail | {user.Name}@mail.example", app.WaitFor(user.Name + "@mail.example"));
                 Assert.Contains("Password | *******\n", app.Screen());

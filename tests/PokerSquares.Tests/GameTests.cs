@@ -118,7 +118,7 @@ namespace PokerSquares.Tests
                 Assert.Matches($@"Invitations\n\[\d+\] UnknownUser.png \| {inviter.Name} invites you \| 0h \| Classic", screen);
                 Assert.Matches($@"Opponent's turn\n\[\d+\] UnknownUser.png \| Game with {other.Name} \| Game started \| 0h \| Battle", screen);
                 Assert.Contains("Waiting for opponent...", screen);
-                Assert.Matches(@"Completed games\n\[\d+\] UnknownUser.png \| Game with Bot \| .* won!|Draw!", screen);
+                Assert.Matches(@"Completed games\n\[\d+\] UnknownUser.png \| Game with Bot \| (.* won|draw)!", screen);
             }
         }
 
