@@ -1129,8 +1129,8 @@ namespace com.LanlaTor.PokerSquares
 
         private string PlayerTurnString(DroPokerSquaresGame gameData)
         {
-            // LastCard and Placing are the states in which a move is expected; Resigned names the
-            // player whose turn it was as the one who resigned.
+            // GameStarted and Playing are the states in which a move is expected; PlayerResigned
+            // names the player whose turn it was as the one who resigned.
             if (gameData.GameStatus == GameStatus.GameStarted || gameData.GameStatus == GameStatus.Playing)
             {
                 if (gameData.PlayerTurn == Player.You)

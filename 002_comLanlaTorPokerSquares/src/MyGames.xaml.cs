@@ -530,7 +530,7 @@ namespace com.LanlaTor.PokerSquares
                 slInvitationsContent.Children.Clear();
                 if (gamesInvitation.Any())
                 {
-                    // Invitations are regrouped by PlayerTurn so received invitations (Player1)
+                    // Invitations are regrouped by PlayerTurn so received invitations (You)
                     // come before ones this user sent. The LastActivity order from the query is
                     // kept inside each group because OrderBy is a stable sort.
                     foreach (var game in gamesInvitation.OrderBy(x => x.PlayerTurn))
@@ -742,7 +742,7 @@ namespace com.LanlaTor.PokerSquares
 
         /// <summary>
         /// Builds one invitation row. Tapping it offers accept or decline when the invitation was
-        /// received (PlayerTurn is Player1), otherwise it offers to remove the invitation this user
+        /// received (PlayerTurn is You), otherwise it offers to remove the invitation this user
         /// sent.
         /// </summary>
         private StackLayout CreateInvitationInfo(DroMyGame game)
@@ -969,7 +969,7 @@ namespace com.LanlaTor.PokerSquares
         }
 
         /// <summary>
-        /// Builds the status line shown under each game. Player1 means the local user throughout.
+        /// Builds the status line shown under each game. You means the local user throughout.
         /// </summary>
         private string LastGameEvent(DroMyGame game)
         {
@@ -1023,7 +1023,7 @@ namespace com.LanlaTor.PokerSquares
                 }
             }
 
-            // Any other status, such as InviteSent, gets an empty line.
+            // Any other status, such as Invitations, gets an empty line.
             return "";
         }
 
