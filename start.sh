@@ -11,4 +11,5 @@ dotnet stubs/PokerSquaresServer/bin/Debug/net10.0/PokerSquaresServer.dll --urls 
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for _ in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+mkdir -p "${XDG_DATA_HOME:-$HOME/.local/share}"   # the phone's app storage (Settings.dat)
 HTTP_PROXY="http://127.0.0.1:$port" dotnet 003_comLanlaTorPokerSquaresDroid/bin/Debug/net10.0/com.LanlaTor.PokerSquares.Droid.dll
