@@ -423,7 +423,7 @@ namespace FormsPlatform
             {
                 if (child is VisualElement visual && !visual.IsVisible)
                     continue;
-                var text = child is Label || child is Image ? (child is Image image ? ImageName(image.Source) : Cell(child)) : null;
+                var text = child is Image image ? ImageName(image.Source) : (child as Label)?.Text;
                 if (!string.IsNullOrWhiteSpace(text))
                     yield return text;
                 foreach (var inner in Texts(child))
