@@ -54,13 +54,12 @@ namespace PokerSquares.Tests
         {
             TestServer.Start();
             var name = exactName ? prefix : prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
-            var reply = Api().PostDataEncAsync<DroMyGames>(UrlPokerSquares.NewUser,
-                new DtoNewUser { Username = name, Email = name + "@mail.example", Password = password }).GetAwaiter().GetResult();
+            var reply = Post<DroMyGames>(UrlPokerSquares.NewUser, new DtoNewUser { Username = name, Email = name + "@mail.example", Password = password });
             return (reply.Id, name);
         }
 
         public static bool CanLogIn(string username, string password) =>
-            Api().PostDataEncAsync<DroMyGames>(UrlPokerSquares.Login, new DtoLogin { Username = username, Password = password }).GetAwaiter().GetResult().Ok;
+            Post<DroMyGames>(UrlPokerSquares.Login, new DtoLogin { Username = username, Password = password }).Ok;
 
         public string Screen() => Phone.Screen();
         public string WaitFor(string text) => Phone.WaitFor(text);
@@ -93,16 +92,15 @@ namespace PokerSquares.Tests
         /// <summary>A game against the bot made and played to its end straight on the server.</summary>
         public static int FinishedBotGame(int userId)
         {
-            var api = Api();
-            var games = api.PostDataEncAsync<DroMyGames>(UrlPokerSquares.InviteBot, new DtoInviteUser { InviterId = userId, GameType = enumPokerSquaresGameType.Classic }).GetAwaiter().GetResult();
+            var games = Post<DroMyGames>(UrlPokerSquares.InviteBot, new DtoInviteUser { InviterId = userId, GameType = enumPokerSquaresGameType.Classic });
             var gameId = games.Games.Max(g => g.Id);
             while (true)
             {
-                var game = api.PostDataEncAsync<DroPokerSquaresGame>(UrlPokerSquares.GetGame, new DtoGetGame { UserId = userId, GameId = gameId }).GetAwaiter().GetResult();
+                var game = Post<DroPokerSquaresGame>(UrlPokerSquares.GetGame, new DtoGetGame { UserId = userId, GameId = gameId });
                 if (game.GameStatus == GameStatus.Completed)
                     return gameId;
                 int cell = Enumerable.Range(0, 25).First(i => !game.MyTable.CardAt(i % 5, i / 5));
-                api.PostDataEncAsync<DroPokerSquaresGame>(UrlPokerSquares.MakeMove, new DtoPokerSquaresMove { UserId = userId, GameId = gameId, PosX = cell % 5, PosY = cell / 5, CardCode = game.NextCard.Code }).GetAwaiter().GetResult();
+                Post<DroPokerSquaresGame>(UrlPokerSquares.MakeMove, new DtoPokerSquaresMove { UserId = userId, GameId = gameId, PosX = cell % 5, PosY = cell / 5, CardCode = game.NextCard.Code });
             }
         }
 
@@ -125,10 +123,10 @@ namespace PokerSquares.Tests
         }
 
         /// <summary>The user's newest game as the server gives it.</summary>
-        public static DroPokerSquaresGame GetGame(int userId, Phone phone = null)
+        public static DroPokerSquaresGame GetGame(int userId)
         {
-            var games = Api().PostDataEncAsync<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = userId }).GetAwaiter().GetResult();
-            return Api().PostDataEncAsync<DroPokerSquaresGame>(UrlPokerSquares.GetGame, new DtoGetGame { UserId = userId, GameId = games.Games.Max(g => g.Id) }).GetAwaiter().GetResult();
+            var games = Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = userId });
+            return Post<DroPokerSquaresGame>(UrlPokerSquares.GetGame, new DtoGetGame { UserId = userId, GameId = games.Games.Max(g => g.Id) });
         }
 
         public string Tap(string text) => Do("tap " + Find(text));

@@ -74,7 +74,7 @@ namespace PokerSquares.Tests
                     }
                 }
                 var end = app.WaitFor("ALERT: Invite to a new game");
-                var game = AppSession.GetGame(user.Id, app.Phone);
+                var game = AppSession.GetGame(user.Id);
                 Assert.Equal(GameStatus.Completed, game.GameStatus);
                 var result = game.PlayerVinner == Player.You ? "You won!" : game.PlayerVinner == Player.Opponent ? "Bot won!" : "Draw!";
                 Assert.Contains(result, end);
