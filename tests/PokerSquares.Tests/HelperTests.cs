@@ -45,6 +45,21 @@ namespace PokerSquares.Tests
         }
 
         [Fact]
+        public void XmlHelper_RoundTripsBlankGivesDefaultDtdThrows()
+        {
+            var xml = XmlHelper.Serialize(new Card("H12"));
+            var card = XmlHelper.Deserialize<Card>(xml);
+            Assert.Equal("H12", card.Code);
+            Assert.Equal(CardColor.Hearts, card.Color);
+            Assert.Equal(12, card.Value);
+
+            Assert.Null(XmlHelper.Deserialize<Card>(null));
+            Assert.Null(XmlHelper.Deserialize<Card>("  "));
+            Assert.ThrowsAny<InvalidOperationException>(() => XmlHelper.Deserialize<Card>(
+                "<!DOCTYPE Card [<!ENTITY c \"H1\">]><Card><Code>&c;</Code></Card>"));
+        }
+
+        [Fact]
         public void Settings_SavedAndLoadedAgain()
         {
             var settings = Settings.Load();
