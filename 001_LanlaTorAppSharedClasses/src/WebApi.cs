@@ -345,6 +345,7 @@ namespace LanlaTor.AppShared.Classes
                 hasPendingRequest = true;
                 this.lastRequest = DateTime.Now;
                 HttpResponseMessage response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
+                hasPendingRequest = false;
             }
             catch (Exception ex)
             {
@@ -460,15 +461,15 @@ namespace LanlaTor.AppShared.Classes
             hasPendingRequest = true;
             this.lastRequest = DateTime.Now;
             response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
+            ReasonPhrase = response.ReasonPhrase;
+            hasPendingRequest = false;
             if (response.IsSuccessStatusCode)
             {
-                hasPendingRequest = false;
                 byte[] bytes = await response.Content.ReadAsByteArrayAsync();
                 DtoEncrypted mypet = JsonConvert.DeserializeObject<DtoEncrypted>(Encoding.UTF8.GetString(bytes), JsonSerializerSettings);
                 return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(this.m_Enc.Decrypt(mypet.Data)), JsonSerializerSettings);
             }
 
-            // A failed status leaves the pending flag set and does not update ReasonPhrase.
             return default(T);
         }
 
@@ -502,7 +503,8 @@ namespace LanlaTor.AppShared.Classes
             hasPendingRequest = true;
             this.lastRequest = DateTime.Now;
             HttpResponseMessage response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
-            // Neither the pending flag nor ReasonPhrase is updated here.
+            ReasonPhrase = response.ReasonPhrase;
+            hasPendingRequest = false;
             return response.IsSuccessStatusCode;
         }
 

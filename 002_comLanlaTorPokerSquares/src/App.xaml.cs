@@ -172,18 +172,18 @@ namespace com.LanlaTor.PokerSquares
 
         public static void Vibrate()
         {
-            try
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                MainThread.BeginInvokeOnMainThread(() =>
+                try
                 {
                     if (Device.RuntimePlatform == Device.iOS)
                         Vibration.Vibrate();
                     else
                         Vibration.Vibrate(200);
-                });
-            }
-            catch (FeatureNotSupportedException){ } // Feature not supported on device
-            catch (Exception) {} // Other error has occurred.
+                }
+                catch (FeatureNotSupportedException){ } // Feature not supported on device
+                catch (Exception) {} // Other error has occurred.
+            });
         }
     }
 }

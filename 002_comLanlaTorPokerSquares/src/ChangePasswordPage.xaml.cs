@@ -162,10 +162,8 @@ namespace com.LanlaTor.PokerSquares
                     // kijken of alles ok is.
                     if (antwoord.Ok)
                     {
-                        // The untrimmed entry text is stored here, while the server got the
-                        // trimmed value, so a password typed with outer spaces is saved locally
-                        // with those spaces.
-                        Globals.Settings.Password = this.entryNewPassword.Text;
+                        // The trimmed value is stored, as the server got it.
+                        Globals.Settings.Password = this.entryNewPassword.Text.Trim();
                         Globals.Settings.Save();
 
                         DisplayAlert(StringResources.ChangePassword, StringResources.PasswordChanged, "OK");
@@ -231,7 +229,7 @@ namespace com.LanlaTor.PokerSquares
                 base.OnBackButtonPressed();
 
                 // While a request is pending, the first back press only cancels it and unlocks the
-                // page, returning false; navigating away takes a second press.
+                // page, returning true; navigating away takes a second press.
                 if (this.IsWorking)
                 {
                     this.IsWorking = false;
@@ -242,7 +240,7 @@ namespace com.LanlaTor.PokerSquares
                         this.webApi.CancelPendingRequests();
                     }
 
-                    return false;
+                    return true;
                 }
                 else
                 {

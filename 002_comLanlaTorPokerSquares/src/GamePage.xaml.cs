@@ -123,6 +123,8 @@ namespace com.LanlaTor.PokerSquares
 
         private bool AllowRunUpdateTimer = false;
 
+        private int UpdateTimerNr = 0;
+
         private bool OnSizeChangedTimerStarted = false;
 
         private StackLayout slContent;
@@ -150,8 +152,8 @@ namespace com.LanlaTor.PokerSquares
                 this.webApi.Completed += this.WebApi_Completed;
                 this.webApi.Failed += this.WebApi_Failed;
 
-                // Unsubscribing first keeps a single handler when the page is created again,
-                // because the app-wide events outlive the page.
+                // The app-wide events outlive the page, so the handlers are removed on
+                // disappearing and attached again, once, on appearing.
                 Globals.App.OnResumeEvent -= OnResume;
                 Globals.App.OnResumeEvent += OnResume;
                 Globals.App.OnSleepEvent -= OnSleep;
@@ -270,6 +272,10 @@ namespace com.LanlaTor.PokerSquares
                 // Subscribed on appearing and removed on disappearing so the handler is only
                 // attached while the page is visible.
                 OneSignal.Default.NotificationWillShow += HandleNotificationReceived;
+                Globals.App.OnResumeEvent -= OnResume;
+                Globals.App.OnResumeEvent += OnResume;
+                Globals.App.OnSleepEvent -= OnSleep;
+                Globals.App.OnSleepEvent += OnSleep;
             }
             catch (Exception ex)
             {
@@ -297,6 +303,8 @@ namespace com.LanlaTor.PokerSquares
                 }
 
                 OneSignal.Default.NotificationWillShow -= HandleNotificationReceived;
+                Globals.App.OnResumeEvent -= OnResume;
+                Globals.App.OnSleepEvent -= OnSleep;
             }
             catch (Exception ex)
             {
@@ -356,10 +364,13 @@ namespace com.LanlaTor.PokerSquares
                 return;
             }
 
+            int timerNr = ++UpdateTimerNr;
             Device.StartTimer(TimeSpan.FromSeconds(15), () =>
             {
                 try
                 {
+                    // A timer started later replaces this one.
+                    if (timerNr != UpdateTimerNr) return false;
                     if (AllowRunUpdateTimer && !IsWorking)
                     {
                         // Polling only happens while waiting for the opponent and no request is in
@@ -1467,7 +1478,7 @@ namespace com.LanlaTor.PokerSquares
                         this.webApi.CancelPendingRequests();
                     }
 
-                    return false;
+                    return true;
                 }
                 else
                 {

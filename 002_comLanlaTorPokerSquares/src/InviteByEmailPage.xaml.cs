@@ -101,7 +101,7 @@ namespace com.LanlaTor.PokerSquares
                 var CheckEmail = new DtoInviteUser()
                 {
                     InviterId = Globals.UserId,
-                    InvitedEmail = entryEmail.Text,
+                    InvitedEmail = entryEmail.Text.Trim(),
                     GameType = Gametype,
                     Message = editorMessage.Text.Replace("\n", "<br />")
                 };
@@ -171,9 +171,10 @@ namespace com.LanlaTor.PokerSquares
                 {
                     DisplayAlert(StringResources.errorServerConnection, "", "OK");
                 }
-                else if (e == UrlPokerSquares.UpdateUserInfo)
+                else if (e == UrlPokerSquares.InviteUserByEmail)
                 {
-                    SharedHelper.TrackException("InviteByEmailPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.UpdateUserInfo, "Sender: " + (string)sender });
+                    SharedHelper.TrackException("InviteByEmailPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUserByEmail, "Sender: " + (string)sender });
+                    DisplayAlert("", (string)sender, "OK");
                 }
             }
             catch (Exception ex)
@@ -189,19 +190,19 @@ namespace com.LanlaTor.PokerSquares
         {
             try
             {
-                // The base result is ignored. Returning false while a send is running cancels that
-                // send and keeps the page open, and returning true otherwise leaves the back press
-                // to this override.
+                // The base result is ignored. Returning true while a send is running cancels that
+                // send and keeps the page open, and returning false otherwise lets the platform
+                // close the page.
                 base.OnBackButtonPressed();
                 if (IsWorking)
                 {
                     IsWorking = false;
                     if (webApi.IsRunning)
                     { webApi.CancelPendingRequests(); }
-                    return false;
+                    return true;
                 }
                 else
-                { return true; }
+                { return false; }
             }
             catch { }
             return true;

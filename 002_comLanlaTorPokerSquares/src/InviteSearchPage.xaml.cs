@@ -255,9 +255,10 @@ namespace com.LanlaTor.PokerSquares
 				{
 					DisplayAlert(StringResources.errorServerConnection, "", "OK");
 				}
-				else if (e == UrlPokerSquares.UpdateUserInfo)
+				else if (e == UrlPokerSquares.InviteUser)
 				{
-					SharedHelper.TrackException("InviteSearchPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.UpdateUserInfo, "Sender: " + (string)sender });
+					SharedHelper.TrackException("InviteSearchPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUser, "Sender: " + (string)sender });
+					DisplayAlert("", (string)sender, "OK");
 				}
 			}
 			catch (Exception ex)
@@ -282,12 +283,12 @@ namespace com.LanlaTor.PokerSquares
 						webApi.CancelPendingRequests();
 					}
 					// Returning false lets the system navigate back; true consumes the press. So
-					// the page closes only while a request is running.
-					return false;
+					// the page stays while a request is running.
+					return true;
 				}
 				else
 				{
-					return true;
+					return false;
 				}
 			}
 			catch (Exception)

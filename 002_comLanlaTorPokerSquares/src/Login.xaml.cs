@@ -230,7 +230,7 @@ namespace com.LanlaTor.PokerSquares
 					if (webApi.IsRunning)
 						webApi.CancelPendingRequests();
 
-					return false;
+					return true;
                 }
 				
 				DependencyService.Get<ICrossOsHelper>().CloseApplication();

@@ -16,6 +16,7 @@ namespace com.LanlaTor.PokerSquares
         private WebApi webApi;
         private StackLayout slStartingLayout;
         private bool AllowRunUpdateTimer;
+        private int UpdateTimerNr;
 
         public MyGames()
 		{
@@ -194,10 +195,13 @@ namespace com.LanlaTor.PokerSquares
             // Fires every 60 seconds on the UI thread. Returning false ends the timer, which
             // happens after Disappearing or after an exception. A tick is skipped while another
             // request is in flight, so reloads do not overlap.
+            int timerNr = ++UpdateTimerNr;
             Device.StartTimer(TimeSpan.FromSeconds(60), () =>
            {
                 try
                 {
+                    // A timer started later replaces this one.
+                    if (timerNr != UpdateTimerNr) return false;
                     if (AllowRunUpdateTimer && !IsWorking)
                     {
                         Update();
@@ -1223,8 +1227,7 @@ namespace com.LanlaTor.PokerSquares
             {
                 base.OnBackButtonPressed();
                 // While a request is running, the back button cancels it and clears the busy state
-                // instead of leaving the page. Returning false lets the platform handle the back
-                // press after that.
+                // instead of leaving the page. Returning true marks the back press as handled.
                 if (IsWorking)
                 {
                     IsWorking = false;
@@ -1232,7 +1235,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         webApi.CancelPendingRequests();
                     }
-                    return false;
+                    return true;
                 }
 
 

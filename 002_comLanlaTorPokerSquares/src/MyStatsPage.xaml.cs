@@ -159,7 +159,7 @@ namespace com.LanlaTor.PokerSquares
                         webApi.CancelPendingRequests();
                     }
 
-                    return false;
+                    return true;
                 }
 
                 Globals.ShowInterstitialAds();

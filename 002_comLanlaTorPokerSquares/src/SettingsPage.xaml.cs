@@ -202,7 +202,7 @@ namespace com.LanlaTor.PokerSquares
             {
                 base.OnBackButtonPressed();
 
-                // Returning false while busy keeps the page after cancelling; otherwise the page
+                // Returning true while busy keeps the page after cancelling; otherwise the page
                 // pops itself and returns true to mark the press handled.
                 if (IsWorking)
                 {
@@ -215,7 +215,7 @@ namespace com.LanlaTor.PokerSquares
 
                     // Any exception still returns true, so the system back action is treated as
                     // handled.
-                    return false;
+                    return true;
                 }
                 else
                 {

@@ -106,7 +106,7 @@ namespace com.LanlaTor.PokerSquares
             {
                 base.OnBackButtonPressed();
                 // While a request is in flight, the first back press only stops the spinner and
-                // cancels the request, and returning false keeps the page open; a second press
+                // cancels the request, and returning true keeps the page open; a second press
                 // then leaves the page.
                 if (IsWorking)
                 {
@@ -115,7 +115,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         webApi.CancelPendingRequests();
                     }
-                    return false;
+                    return true;
                 }
                 else
                 {

@@ -78,7 +78,7 @@ namespace com.LanlaTor.PokerSquares
                 {
                     if (!((string)sender).ToLower().Contains("ok"))
                     {
-                        DisplayAlert(StringResources.errorServerConnection, "", "OK");
+                        Device.BeginInvokeOnMainThread(() => DisplayAlert(StringResources.errorServerConnection, "", "OK"));
                     }
                 }
                 else if (e == UrlPokerSquares.GetTop10Scores)
@@ -92,7 +92,7 @@ namespace com.LanlaTor.PokerSquares
                     }
                     else
                     {
-                        DisplayAlert("", top10Info.Message, "OK");
+                        Device.BeginInvokeOnMainThread(() => DisplayAlert("", top10Info.Message, "OK"));
                     }
                 }
             }
@@ -294,8 +294,8 @@ namespace com.LanlaTor.PokerSquares
             {
                 // The base result is ignored; the return value is decided below.
                 base.OnBackButtonPressed();
-                // Returning false while busy lets the platform handle the press after the request
-                // is cancelled; returning true marks it handled here because the page pops itself.
+                // Returning true while busy keeps the page after the request is cancelled, and
+                // marks it handled when idle because the page pops itself.
                 if (IsWorking)
                 {
                     IsWorking = false;
@@ -303,7 +303,7 @@ namespace com.LanlaTor.PokerSquares
                     {
                         webApi.CancelPendingRequests();
                     }
-                    return false;
+                    return true;
                 }
                 else
                 {

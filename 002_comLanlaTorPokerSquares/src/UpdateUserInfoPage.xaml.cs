@@ -446,8 +446,8 @@ namespace com.LanlaTor.PokerSquares
 					}
 
 					// While a request runs, the press only stops the spinner and cancels the
-					// request; it does not call PopAsync.
-					return false;
+					// request; it does not call PopAsync and keeps the page.
+					return true;
 				}
 
 				// Back to previous page

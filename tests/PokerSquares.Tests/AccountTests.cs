@@ -168,6 +168,20 @@ namespace PokerSquares.Tests
                 Assert.Contains($"[2] {user.Id}.png | Username | {user.Name}x | E-mail | {user.Name}x@mail.example", app.WaitFor("== SettingsPage =="));
             }
             Assert.True(AppSession.CanLogIn(user.Name + "x", "secret1"));
+            using (var app = AppSession.LoggedIn(user.Name + "x"))
+            {
+                // While saving, back only cancels the request.
+                OpenSettings(app);
+                app.WaitFor("x@mail.example");
+                app.Tap("| Username |");
+                TestServer.Holding(() =>
+                {
+                    Assert.Contains("(working...)", app.Tap("<Update userinfo>"));
+                    var screen = app.Do("back");
+                    Assert.Contains("== UpdateUserInfoPage ==", screen);
+                    Assert.DoesNotContain("(working...)", screen);
+                });
+            }
         }
 
         [Fact]
@@ -253,6 +267,20 @@ namespace PokerSquares.Tests
                 Assert.True(app.Phone.IsClosed);
             }
             var user = AppSession.NewUser();
+            using (var app = new AppSession())
+            {
+                // While logging in, back only cancels the request.
+                app.WaitFor("<Log in as existing user>");
+                app.Tap("<Log in as existing user>");
+                app.Type("Username or e-mail", user.Name);
+                app.Type("Password", "secret1");
+                TestServer.Holding(() =>
+                {
+                    Assert.Contains("(working...)", app.Tap("<Log in>"));
+                    Assert.DoesNotContain("(working...)", app.Do("back"));
+                    Assert.False(app.Phone.IsClosed);
+                });
+            }
             using (var app = AppSession.LoggedIn(user.Name))
             {
                 app.WaitFor("Tap New game to start a game.");

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using com.LanlaTor.PokerSquares;
+using com.LanlaTor.PokerSquares.Classes;
 using com.LanlaTor.PokerSquares.Shared.Classes;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -158,6 +160,9 @@ namespace PokerSquares.Tests
             {
                 NewGame(app, "Battle", "Search user");
                 app.WaitFor("== InviteSearchPage ==");
+                app.Do("back");
+                NewGame(app, "Battle", "Search user");
+                app.WaitFor("== InviteSearchPage ==");
                 app.Type("Username", "fr");
                 Assert.DoesNotContain(friend.Name, app.Screen());
                 app.Type("Username", friend.Name.Substring(0, 9));
@@ -168,6 +173,9 @@ namespace PokerSquares.Tests
                 app.Choose("OK");
                 Assert.Contains($"You invited {friend.Name}", app.WaitFor("Invitations"));
 
+                NewGame(app, "Classic", "Invite by e-mail");
+                app.WaitFor("== InviteByEmailPage ==");
+                app.Do("back");
                 NewGame(app, "Classic", "Invite by e-mail");
                 app.WaitFor("== InviteByEmailPage ==");
                 app.Type("E-mail", "nobody@mail");
@@ -183,6 +191,17 @@ namespace PokerSquares.Tests
                 app.Type("E-mail", friend.Name + "@mail.example");
                 app.Tap("<Send invitation>");
                 app.Choose("OK");
+
+                // While sending, back only cancels the request.
+                NewGame(app, "Classic", "Invite by e-mail");
+                app.Type("E-mail", "nobody@mail.example");
+                TestServer.Holding(() =>
+                {
+                    Assert.Contains("(working...)", app.Tap("<Send invitation>"));
+                    var screen = app.Do("back");
+                    Assert.Contains("== InviteByEmailPage ==", screen);
+                    Assert.DoesNotContain("(working...)", screen);
+                });
             }
             var games = AppSession.Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = friend.Id }).Games;
             Assert.Equal(new[] { enumPokerSquaresGameType.Battle, enumPokerSquaresGameType.Classic }, games.Select(g => g.GameType));
@@ -288,6 +307,8 @@ namespace PokerSquares.Tests
                 app.Do("back");
                 app.WaitFor("== MyGames ==");
                 Assert.Contains("Game with Bot", app.WaitFor("Game with Bot"));
+                // The closed game page no longer reloads when the app resumes.
+                Assert.DoesNotContain(app.Phone.Invoke(() => Globals.App.OnResumeEvent.GetInvocationList()), handler => handler.Target is GamePage);
             }
         }
 

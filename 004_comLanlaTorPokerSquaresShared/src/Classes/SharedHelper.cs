@@ -63,7 +63,7 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
             if (dParts.Length < 2)
                 return false;
 
-            if (dParts[1].Length < 2)
+            if (dParts[dParts.Length - 1].Length < 2)
                 return false;
 
             return true;
