@@ -174,13 +174,7 @@ namespace PokerSquares.Tests
                 OpenSettings(app);
                 app.WaitFor("x@mail.example");
                 app.Tap("| Username |");
-                TestServer.Holding(() =>
-                {
-                    Assert.Contains("(working...)", app.Tap("<Update userinfo>"));
-                    var screen = app.Do("back");
-                    Assert.Contains("== UpdateUserInfoPage ==", screen);
-                    Assert.DoesNotContain("(working...)", screen);
-                });
+                Assert.Contains("== UpdateUserInfoPage ==", app.BackDuringRequest("<Update userinfo>"));
             }
         }
 
@@ -274,12 +268,8 @@ namespace PokerSquares.Tests
                 app.Tap("<Log in as existing user>");
                 app.Type("Username or e-mail", user.Name);
                 app.Type("Password", "secret1");
-                TestServer.Holding(() =>
-                {
-                    Assert.Contains("(working...)", app.Tap("<Log in>"));
-                    Assert.DoesNotContain("(working...)", app.Do("back"));
-                    Assert.False(app.Phone.IsClosed);
-                });
+                app.BackDuringRequest("<Log in>");
+                Assert.False(app.Phone.IsClosed);
             }
             using (var app = AppSession.LoggedIn(user.Name))
             {

@@ -9,6 +9,7 @@ using com.LanlaTor.PokerSquares.Shared.Classes;
 using com.LanlaTor.PokerSquares.Shared.DTO;
 using FormsPlatform;
 using LanlaTor.AppShared.Classes;
+using Xunit;
 
 namespace PokerSquares.Tests
 {
@@ -130,6 +131,19 @@ namespace PokerSquares.Tests
         }
 
         public string Tap(string text) => Do("tap " + Find(text));
+
+        /// <summary>Taps the button while the server holds its request, then presses back, which must stop the spinner; gives the screen after back.</summary>
+        public string BackDuringRequest(string button)
+        {
+            string screen = null;
+            TestServer.Holding(() =>
+            {
+                Assert.Contains("(working...)", Tap(button));
+                screen = Do("back");
+            });
+            Assert.DoesNotContain("(working...)", screen);
+            return screen;
+        }
         public string Type(string placeholder, string text) => Do($"{Find(placeholder + ":")} {text}");
 
         public string Choose(string choice)

@@ -195,13 +195,7 @@ namespace PokerSquares.Tests
                 // While sending, back only cancels the request.
                 NewGame(app, "Classic", "Invite by e-mail");
                 app.Type("E-mail", "nobody@mail.example");
-                TestServer.Holding(() =>
-                {
-                    Assert.Contains("(working...)", app.Tap("<Send invitation>"));
-                    var screen = app.Do("back");
-                    Assert.Contains("== InviteByEmailPage ==", screen);
-                    Assert.DoesNotContain("(working...)", screen);
-                });
+                Assert.Contains("== InviteByEmailPage ==", app.BackDuringRequest("<Send invitation>"));
             }
             var games = AppSession.Post<DroMyGames>(UrlPokerSquares.MyGames, new DtoMyGames { UserId = friend.Id }).Games;
             Assert.Equal(new[] { enumPokerSquaresGameType.Battle, enumPokerSquaresGameType.Classic }, games.Select(g => g.GameType));
