@@ -914,16 +914,16 @@ namespace com.LanlaTor.PokerSquares
 
                         slContent.Children.Add(slMyInfo);
 
-                        StackLayout ss = new StackLayout()
+                        StackLayout slYourTableCentered = new StackLayout()
                         {
                             Orientation = StackOrientation.Horizontal,
                             HorizontalOptions = LayoutOptions.Center
                         };
 
-                        slContent.Children.Add(ss);
+                        slContent.Children.Add(slYourTableCentered);
 
                         YourGrid = CreateTableLayout(gameData, false, 1);
-                        ss.Children.Add(YourGrid);
+                        slYourTableCentered.Children.Add(YourGrid);
 
                         Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), OnShowTables);
 
@@ -1226,25 +1226,23 @@ namespace com.LanlaTor.PokerSquares
             tableLayout.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Auto) });
             tableLayout.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Auto) });
 
-            // x walks the five grid rows and y the six columns; columns 0 to 4 hold cards and
-            // column 5 holds the row score, so the card at table.GetAt(y, x) lands at grid column
-            // y.
-            for (int x = 0; x < 5; x++)
+            // Columns 0 to 4 hold cards and column 5 holds the row score.
+            for (int row = 0; row < 5; row++)
             {
-                for (int y = 0; y < 6; y++)
+                for (int column = 0; column < 6; column++)
                 {
-                    int xx = x;
+                    int gridRow = row;
                     // In portrait the opponent's column scores take row 0, so its card rows and
                     // row scores move down one; the user's grid and both landscape grids keep
                     // cards in rows 0 to 4.
                     if (opponentTable && Globals.IsOrientationPortrait)
                     {
-                        xx++;
+                        gridRow++;
                     }
-                    if (y < 5)
+                    if (column < 5)
                     {
                         // Set image for cards
-                        com.LanlaTor.PokerSquares.Shared.Classes.Card card = table.GetAt(y, x);
+                        com.LanlaTor.PokerSquares.Shared.Classes.Card card = table.GetAt(column, row);
 
                         if (card != null)
                         {
@@ -1261,11 +1259,11 @@ namespace com.LanlaTor.PokerSquares
 
                             // Only the most recent move of the player who just moved is marked:
                             // the opponent's last card while it is the user's turn, or the user's
-                            // own last card while waiting. The server's LastPositionX is compared
-                            // with the grid column index y and LastPositionY with the row index x.
+                            // own last card while waiting. The server's LastPositionX is the
+                            // column and LastPositionY the row.
                             if ((opponentTable && gameData.PlayerTurn == Player.You) || (!opponentTable && gameData.PlayerTurn != Player.You))
                             {
-                                if (gameData.LastPositionX == y && gameData.LastPositionY == x)
+                                if (gameData.LastPositionX == column && gameData.LastPositionY == row)
                                 {
                                     image.Scale = 0.85;
                                     LastPlacedImg = image;
@@ -1277,7 +1275,7 @@ namespace com.LanlaTor.PokerSquares
                                 }
                             }
 
-                            tableLayout.Children.Add(image, y, xx);
+                            tableLayout.Children.Add(image, column, gridRow);
                         }
                         else
                         {
@@ -1292,21 +1290,21 @@ namespace com.LanlaTor.PokerSquares
                             };
 
 
-                            tableLayout.Children.Add(image, y, xx);
+                            tableLayout.Children.Add(image, column, gridRow);
 
                             // Only empty cells in the user's own table accept taps, and only while
                             // a card is being placed.
                             if (!opponentTable && (gameData.GameStatus == GameStatus.GameStarted || gameData.GameStatus == GameStatus.Playing))
                             {
-                                image.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(CardPosition_Tapped), CommandParameter = new object[] { image, y, xx } });
+                                image.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(CardPosition_Tapped), CommandParameter = new object[] { image, column, gridRow } });
                             }
                         }
                     }
-                    else if (y == 5)
+                    else if (column == 5)
                     {
                         Label lblScore = new Label()
                         {
-                            Text = table.RowScores[x].ToString(),
+                            Text = table.RowScores[row].ToString(),
                             TextColor = Color.White,
                             FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
                             FontAttributes = FontAttributes.Italic,
@@ -1316,7 +1314,7 @@ namespace com.LanlaTor.PokerSquares
                             Margin = new Thickness(5, 0, 5, 0)
                         };
 
-                        tableLayout.Children.Add(lblScore, y, xx);
+                        tableLayout.Children.Add(lblScore, column, gridRow);
                     }
                 }
             }
@@ -1765,20 +1763,20 @@ namespace com.LanlaTor.PokerSquares
                                     {
                                         if (this.NextCardInfos.Count >= i + 1)
                                         {
-                                            SelectedNextCardInfo ss = this.NextCardInfos[i];
+                                            SelectedNextCardInfo nextCardInfo = this.NextCardInfos[i];
                                             if (gameUpdate.NextCards.Count < i + 1)
                                             {
-                                                ss.Image.Source = Globals.ImageHelper.GetEmptyCard();
-                                                NextCardInfos.Remove(ss);
+                                                nextCardInfo.Image.Source = Globals.ImageHelper.GetEmptyCard();
+                                                NextCardInfos.Remove(nextCardInfo);
                                             }
                                             else
                                             {
-                                                ss.Image.Source = Globals.ImageHelper.GetCard(gameUpdate.NextCards[i].Code);
-                                                ss.Card = gameUpdate.NextCards[i];
+                                                nextCardInfo.Image.Source = Globals.ImageHelper.GetCard(gameUpdate.NextCards[i].Code);
+                                                nextCardInfo.Card = gameUpdate.NextCards[i];
                                             }
 
-                                            ss.Image.Scale = 1;
-                                            ss.Image.Opacity = 1;
+                                            nextCardInfo.Image.Scale = 1;
+                                            nextCardInfo.Image.Opacity = 1;
                                         }
                                     }
 
@@ -2050,13 +2048,13 @@ namespace com.LanlaTor.PokerSquares
                 int oldCardSize = Globals.CardActualSize;
                 while (oldCardSize == Globals.CardActualSize)
                 {
-                    Globals.CardSizeMultiplayer += 0.1;
+                    Globals.CardSizeMultiplier += 0.1;
                     Globals.CalculateCardSize();
                 }
             }
             else
             {
-                Globals.CardSizeMultiplayer = 1;
+                Globals.CardSizeMultiplier = 1;
                 Globals.CalculateCardSize();
             }
             // Card images are prepared again for the new size before the layout is rebuilt.

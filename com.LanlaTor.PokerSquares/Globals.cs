@@ -105,7 +105,7 @@ namespace com.LanlaTor.PokerSquares
         public static int? GameUpdatedGameId = null;
         public static int DelayInterstitialAd = 1; // After view changed, monitor and trigger ad if > Env.Now
         public static DateTime DelayInterstitialAdUntil = DateTime.Now.AddSeconds(20); // Dont show until x minutes since launch
-        public static double CardSizeMultiplayer = 1;
+        public static double CardSizeMultiplier = 1;
 
         #region Dont save lastTimerTriggeredNotify between views
         // Cannot save in Settings as you open a view, click a button which refreshes webapi from Zero and the settings time for LastTimerTriggeredNotify is restateed back to Zero
@@ -125,14 +125,14 @@ namespace com.LanlaTor.PokerSquares
 
         public static void CalculateCardSize() // Called by App.cs on startup
         {
-            double onDevideAdj = 1;
-            if (Device.RuntimePlatform == Device.UWP && Device.Idiom == TargetIdiom.Phone) onDevideAdj = 1.2;
-            else if (Device.RuntimePlatform == Device.iOS) onDevideAdj = 1.2;
+            double onDeviceAdj = 1;
+            if (Device.RuntimePlatform == Device.UWP && Device.Idiom == TargetIdiom.Phone) onDeviceAdj = 1.2;
+            else if (Device.RuntimePlatform == Device.iOS) onDeviceAdj = 1.2;
 
             if (ScreenHeight > ScreenWidth)
-                CardSize = (int)(ScreenWidth / (6.5 * onDevideAdj * CardSizeMultiplayer));
+                CardSize = (int)(ScreenWidth / (6.5 * onDeviceAdj * CardSizeMultiplier));
             else
-                CardSize = (int)(ScreenHeight / (9 * onDevideAdj));
+                CardSize = (int)(ScreenHeight / (9 * onDeviceAdj));
 
             CardActualSize = ImageHelper.GetCardActualSize(CardSize);
         }

@@ -97,15 +97,15 @@ namespace com.LanlaTor.PokerSquares
                 // Working
                 IsWorking = true;
 
-                // Check Email
-                var CheckEmail = new DtoInviteUser()
+                // Invitation
+                var inviteUser = new DtoInviteUser()
                 {
                     InviterId = Globals.UserId,
                     InvitedEmail = entryEmail.Text.Trim(),
                     GameType = Gametype,
                     Message = editorMessage.Text.Replace("\n", "<br />")
                 };
-                webApi.PostDataEncrypted<DroMyGames>(UrlPokerSquares.InviteUserByEmail, CheckEmail);
+                webApi.PostDataEncrypted<DroMyGames>(UrlPokerSquares.InviteUserByEmail, inviteUser);
             }
             catch (ArgumentException ex)
             {

@@ -110,13 +110,13 @@ namespace com.LanlaTor.PokerSquares
 				}
 				else if (e == UrlPokerSquares.SearchUsers)
 				{
-					DroSearchUserResult achievements = (DroSearchUserResult)sender;
+					DroSearchUserResult searchResult = (DroSearchUserResult)sender;
 					// Old rows are removed before drawing, so a failed search replaces earlier
 					// results with the server message.
 					slUsers.Children.Clear();
-					if (achievements.Ok)
+					if (searchResult.Ok)
 					{
-						foreach (DeoUserInfo user in achievements.Users)
+						foreach (DeoUserInfo user in searchResult.Users)
 						{
 							// A separator goes before every row except the first, so the list
 							// never starts with a line.
@@ -184,7 +184,7 @@ namespace com.LanlaTor.PokerSquares
 					{
 						slUsers.Children.Add(new Label()
 						{
-							Text = achievements.Message,
+							Text = searchResult.Message,
 							TextColor = Color.White,
 							FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
 							FontAttributes = FontAttributes.Italic,
@@ -225,13 +225,13 @@ namespace com.LanlaTor.PokerSquares
 				if (await DisplayAlert(StringResources.InviteUserToPlay.Replace("_USER_", user.Username), null, StringResources.Yes, StringResources.No))
 				{
 					IsWorking = true;
-					DtoInviteUser myGame = new DtoInviteUser
+					DtoInviteUser inviteUser = new DtoInviteUser
 					{
 						InviterId = Globals.UserId,
 						InvitedId = user.Id,
 						GameType = Gametype
 					};
-					webApi.PostDataEncrypted<DroMyGames>(UrlPokerSquares.InviteUser, myGame);
+					webApi.PostDataEncrypted<DroMyGames>(UrlPokerSquares.InviteUser, inviteUser);
 				}
 			}
 			catch (Exception ex)

@@ -321,12 +321,12 @@ namespace com.LanlaTor.PokerSquares
                         // null server time never triggers a refresh. Globals.MyGames is read
                         // without a null check, so this reply is only handled once a game list has
                         // been loaded.
-                        DateTime? a = Globals.MyGames.Games.OrderByDescending(x => x.LastActivity).FirstOrDefault()?.LastActivity;
-                        DateTime? b = responseObj.LastActivity;
+                        DateTime? newestCachedActivity = Globals.MyGames.Games.OrderByDescending(x => x.LastActivity).FirstOrDefault()?.LastActivity;
+                        DateTime? serverLastActivity = responseObj.LastActivity;
 
                         // Reloads only when the server has seen activity newer than anything
                         // cached, for example cached 10:00 and server 10:05.
-                        if (a < b)
+                        if (newestCachedActivity < serverLastActivity)
                         {
                             Update();
                         }

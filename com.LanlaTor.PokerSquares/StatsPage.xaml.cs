@@ -54,8 +54,8 @@ namespace com.LanlaTor.PokerSquares
             // failed handler turn it off again.
             IsWorking = true;
             // The stats request carries no fields beyond the base DTO.
-            var dro = new DtoBase();
-            webApi.PostDataEncrypted<DroStats>(UrlPokerSquares.GetStats, dro);
+            var dto = new DtoBase();
+            webApi.PostDataEncrypted<DroStats>(UrlPokerSquares.GetStats, dto);
         }
 
         private void StatsPage_Appearing(object sender, EventArgs e)

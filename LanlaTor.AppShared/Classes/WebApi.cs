@@ -185,9 +185,9 @@ namespace LanlaTor.AppShared.Classes
                 if (response.IsSuccessStatusCode)
                 {
                     hasPendingRequest = false;
-                    T x = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(), JsonSerializerSettings);
+                    T reply = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(), JsonSerializerSettings);
                     // The reply object is passed as the sender argument.
-                    if (Completed != null) Completed.Invoke(x, route);
+                    if (Completed != null) Completed.Invoke(reply, route);
                 }
                 else
                 {
@@ -215,9 +215,9 @@ namespace LanlaTor.AppShared.Classes
                     // changed.
                     if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
                     {
-                        DtoBase cls = (DtoBase)obj;
-                        if (cls != null && cls.Authentication == null)
-                            cls.Authentication = this.WebApiAuth;
+                        DtoBase dto = (DtoBase)obj;
+                        if (dto != null && dto.Authentication == null)
+                            dto.Authentication = this.WebApiAuth;
                     }
                 }
                 // Uses a fresh IsoDateTimeConverter rather than JsonSerializerSettings, so custom
@@ -238,8 +238,8 @@ namespace LanlaTor.AppShared.Classes
                 if (response.IsSuccessStatusCode)
                 {
                     hasPendingRequest = false;
-                    T x = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(), JsonSerializerSettings);
-                    if (Completed != null) Completed.Invoke(x, route);
+                    T reply = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(), JsonSerializerSettings);
+                    if (Completed != null) Completed.Invoke(reply, route);
                 }
                 else
                 {
@@ -269,9 +269,9 @@ namespace LanlaTor.AppShared.Classes
                 {
                     if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
                     {
-                        DtoBase cls = (DtoBase)obj;
-                        if (cls != null && cls.Authentication == null)
-                            cls.Authentication = this.WebApiAuth;
+                        DtoBase dto = (DtoBase)obj;
+                        if (dto != null && dto.Authentication == null)
+                            dto.Authentication = this.WebApiAuth;
                     }
                 }
 
@@ -295,10 +295,10 @@ namespace LanlaTor.AppShared.Classes
                     hasPendingRequest = false;
                     byte[] bytes = await response.Content.ReadAsByteArrayAsync();
                     // Reads bytes and decodes them as UTF-8 whatever charset the reply declares.
-                    DtoEncrypted mypet = JsonConvert.DeserializeObject<DtoEncrypted>(Encoding.UTF8.GetString(bytes), JsonSerializerSettings);
+                    DtoEncrypted encrypted = JsonConvert.DeserializeObject<DtoEncrypted>(Encoding.UTF8.GetString(bytes), JsonSerializerSettings);
                     // Decrypt returns bytes, read as UTF-8 JSON for T.
-                    T x = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(m_Enc.Decrypt(mypet.Data)), JsonSerializerSettings);
-                    if (Completed != null) Completed.Invoke(x, route);
+                    T reply = JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(m_Enc.Decrypt(encrypted.Data)), JsonSerializerSettings);
+                    if (Completed != null) Completed.Invoke(reply, route);
                 }
                 else
                 {
@@ -326,9 +326,9 @@ namespace LanlaTor.AppShared.Classes
                 {
                     if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
                     {
-                        DtoBase cls = (DtoBase)obj;
-                        if (cls != null && cls.Authentication == null)
-                            cls.Authentication = this.WebApiAuth;
+                        DtoBase dto = (DtoBase)obj;
+                        if (dto != null && dto.Authentication == null)
+                            dto.Authentication = this.WebApiAuth;
                     }
                 }
 
@@ -443,9 +443,9 @@ namespace LanlaTor.AppShared.Classes
             {
                 if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
                 {
-                    DtoBase cls = (DtoBase)obj;
-                    if (cls != null && cls.Authentication == null)
-                        cls.Authentication = this.WebApiAuth;
+                    DtoBase dto = (DtoBase)obj;
+                    if (dto != null && dto.Authentication == null)
+                        dto.Authentication = this.WebApiAuth;
                 }
             }
             string json = JsonConvert.SerializeObject(obj, Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter());
@@ -466,8 +466,8 @@ namespace LanlaTor.AppShared.Classes
             if (response.IsSuccessStatusCode)
             {
                 byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-                DtoEncrypted mypet = JsonConvert.DeserializeObject<DtoEncrypted>(Encoding.UTF8.GetString(bytes), JsonSerializerSettings);
-                return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(this.m_Enc.Decrypt(mypet.Data)), JsonSerializerSettings);
+                DtoEncrypted encrypted = JsonConvert.DeserializeObject<DtoEncrypted>(Encoding.UTF8.GetString(bytes), JsonSerializerSettings);
+                return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(this.m_Enc.Decrypt(encrypted.Data)), JsonSerializerSettings);
             }
 
             return default(T);
@@ -485,9 +485,9 @@ namespace LanlaTor.AppShared.Classes
             {
                 if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
                 {
-                    DtoBase cls = (DtoBase)obj;
-                    if (cls != null && cls.Authentication == null)
-                        cls.Authentication = this.WebApiAuth;
+                    DtoBase dto = (DtoBase)obj;
+                    if (dto != null && dto.Authentication == null)
+                        dto.Authentication = this.WebApiAuth;
                 }
             }
             string json = JsonConvert.SerializeObject(obj, Formatting.Indented, JsonSerializerSettings);

@@ -322,9 +322,9 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
                 return this.HasFullHouse.Value;
 
             // Groups cards by value and counts each group, e.g. K,K,K,4,4 gives groups of 3 and 2.
-            var singles = Cards.Where(x => x != null).GroupBy(x => x.Value).Select(g => new { Key = g.Key, Count = g.Count() }).ToList();
+            var groups = Cards.Where(x => x != null).GroupBy(x => x.Value).Select(g => new { Key = g.Key, Count = g.Count() }).ToList();
 
-            this.HasFullHouse = singles.Any(x => x.Count == 3) && singles.Any(x => x.Count == 2);
+            this.HasFullHouse = groups.Any(x => x.Count == 3) && groups.Any(x => x.Count == 2);
             return this.HasFullHouse.Value;
         }
 

@@ -45,7 +45,7 @@ namespace com.LanlaTor.PokerSquares.Classes
                 return;
             }
 
-            var wepApi = new WebApi(Globals.BaseAddress, Globals.WebApiPassword, Globals.Salt, Globals.Auth);
+            var webApi = new WebApi(Globals.BaseAddress, Globals.WebApiPassword, Globals.Salt, Globals.Auth);
             var dto = new DtoPushToken()
             {
                 UserId = Globals.UserId,
@@ -53,7 +53,7 @@ namespace com.LanlaTor.PokerSquares.Classes
                 PushToken = pushToken,
             };
             // The returned result is not awaited or checked, so a failed post goes unnoticed here.
-            wepApi.PostDataEncrypted(UrlPokerSquares.PushToken, dto);
+            webApi.PostDataEncrypted(UrlPokerSquares.PushToken, dto);
         }
 
 
