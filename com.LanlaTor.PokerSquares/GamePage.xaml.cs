@@ -208,9 +208,8 @@ namespace com.LanlaTor.PokerSquares
 
                 Xamarin.Forms.MessagingCenter.Send<string>("LoadInterstitialAds", "LoadInterstitialAds");
 
-                Xamarin.Forms.MessagingCenter.Subscribe<string, NotifyBody>(this, "PushReceived", (sender, arg) =>
+                Xamarin.Forms.MessagingCenter.Subscribe<string, NotifyBody>(this, "PushReceived", (sender, notifyBody) =>
                 {
-                    NotifyBody notifyBody = arg;
                     try
                     {
                         if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate)

@@ -173,7 +173,7 @@ namespace com.LanlaTor.PokerSquares
                 }
                 else if (e == UrlPokerSquares.InviteUserByEmail)
                 {
-                    SharedHelper.TrackException("InviteByEmailPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUserByEmail, "Sender: " + (string)sender });
+                    SharedHelper.TrackException("InviteByEmailPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUserByEmail, "Sender: " + sender });
                     DisplayAlert("", (string)sender, "OK");
                 }
             }

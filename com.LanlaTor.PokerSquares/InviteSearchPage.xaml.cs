@@ -257,7 +257,7 @@ namespace com.LanlaTor.PokerSquares
 				}
 				else if (e == UrlPokerSquares.InviteUser)
 				{
-					SharedHelper.TrackException("InviteSearchPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUser, "Sender: " + (string)sender });
+					SharedHelper.TrackException("InviteSearchPage:WebApi_Failed", new string[] { "URL: " + UrlPokerSquares.InviteUser, "Sender: " + sender });
 					DisplayAlert("", (string)sender, "OK");
 				}
 			}

@@ -58,10 +58,8 @@ namespace com.LanlaTor.PokerSquares
 
                 //By Messaging Center
                 MessagingCenter.Subscribe<string, NotifyBody>(this,
-                    "PushReceived", (sender, arg) =>
+                    "PushReceived", (sender, notifyBody) =>
                     {
-                        NotifyBody notifyBody = arg as NotifyBody;
-
                         try
                         {
                             if (notifyBody.NotifyBodyType == NotifyBodyEnum.GameUpdate || notifyBody.NotifyBodyType == NotifyBodyEnum.GameInvitation)
@@ -72,7 +70,7 @@ namespace com.LanlaTor.PokerSquares
                         catch(Exception ex)
                         {
                             // The null-conditional reads keep the report from throwing again when
-                            // the payload is null or not a NotifyBody.
+                            // the payload is null.
                             SharedHelper.TrackException(ex, new string[]
                             {
                                 string.Format("Id: {0}", notifyBody?.Id),
@@ -361,16 +359,16 @@ namespace com.LanlaTor.PokerSquares
 
                 if (e == UrlPokerSquares.CheckConnection)
                 {
-                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorServerConnection, "Sender: " + (string)sender });
+                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorServerConnection, "Sender: " + sender });
                                         
                 }
                 else if (e == UrlPokerSquares.NewGameRequest)
                 {
-                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorNewGame, "Sender: " + (string)sender });
+                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorNewGame, "Sender: " + sender });
                 }
                 else if (e == UrlPokerSquares.MyGames || e == UrlPokerSquares.InviteBot)
                 {
-                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorMyGames, "Sender: " + (string)sender });
+                    SharedHelper.TrackException("MyGames:WebApi_Failed", new string[] { "Error: " + StringResources.errorMyGames, "Sender: " + sender });
                 }                
             }
             catch (Exception ex)

@@ -117,14 +117,14 @@ namespace com.LanlaTor.PokerSquares
                 {
                     SharedHelper.TrackException("Top10Page:WebApi_Failed",
                                                 new string[] {"Error: " + StringResources.errorServerConnection,
-                                                              "Sender: " + (string)sender
+                                                              "Sender: " + sender
                                                              });
                 }
                 else if (e == UrlPokerSquares.GetTop10Scores)
                 {
                     SharedHelper.TrackException("Top10Page:WebApi_Failed",
                                                 new string[] {"URL: " + UrlPokerSquares.GetTop10Scores,
-                                                              "Sender: " + (string)sender
+                                                              "Sender: " + sender
                                                              });
                 }
             }

@@ -205,7 +205,6 @@ namespace LanlaTor.AppShared.Classes
         /// </summary>
         public async void PostData<T>(string route, object obj)
         {
-            HttpResponseMessage response;
             try
             {
                 if (this.WebApiAuth != null)
@@ -233,7 +232,7 @@ namespace LanlaTor.AppShared.Classes
                 }
                 hasPendingRequest = true;
                 this.lastRequest = DateTime.Now;
-                response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
+                HttpResponseMessage response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -264,7 +263,6 @@ namespace LanlaTor.AppShared.Classes
                 // caller.
                 if (m_Enc == null)
                     throw new Exception("Encryption not set!");
-                string json;
                 if (this.WebApiAuth != null)
                 {
                     if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
@@ -275,7 +273,7 @@ namespace LanlaTor.AppShared.Classes
                     }
                 }
 
-                json = JsonConvert.SerializeObject(obj, Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter());
+                string json = JsonConvert.SerializeObject(obj, Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter());
                 // The body is the plain JSON encrypted and then wrapped again as JSON in a
                 // DtoEncrypted.
                 StringContent contentPost = new StringContent(JsonConvert.SerializeObject(new DtoEncrypted(m_Enc.Encrypt(json)), Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter()), Encoding.UTF8, "application/json");
@@ -321,7 +319,6 @@ namespace LanlaTor.AppShared.Classes
             {
                 if (m_Enc == null)
                     throw new Exception("Encryption not set!");
-                string json;
                 if (this.WebApiAuth != null)
                 {
                     if (obj.GetType().Equals(typeof(DtoBase)) || obj.GetType().GetTypeInfo().IsSubclassOf(typeof(DtoBase)))
@@ -332,7 +329,7 @@ namespace LanlaTor.AppShared.Classes
                     }
                 }
 
-                json = JsonConvert.SerializeObject(obj, Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter());
+                string json = JsonConvert.SerializeObject(obj, Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter());
                 StringContent contentPost = new StringContent(JsonConvert.SerializeObject(new DtoEncrypted(m_Enc.Encrypt(json)), Formatting.Indented, new Newtonsoft.Json.Converters.IsoDateTimeConverter()), Encoding.UTF8, "application/json");
                 if (hasPendingRequest)
                 {
@@ -344,7 +341,7 @@ namespace LanlaTor.AppShared.Classes
                 }
                 hasPendingRequest = true;
                 this.lastRequest = DateTime.Now;
-                HttpResponseMessage response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
+                await m_HttpClient.PostAsync(GetUrl(route), contentPost);
                 hasPendingRequest = false;
             }
             catch (Exception ex)
@@ -435,7 +432,6 @@ namespace LanlaTor.AppShared.Classes
         /// </summary>
         public async Task<T> PostDataEncAsync<T>(string route, object obj)
         {
-            HttpResponseMessage response;
             if (m_Enc == null)
                 throw new Exception("Encryption not set!");
 
@@ -460,7 +456,7 @@ namespace LanlaTor.AppShared.Classes
             }
             hasPendingRequest = true;
             this.lastRequest = DateTime.Now;
-            response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
+            HttpResponseMessage response = await m_HttpClient.PostAsync(GetUrl(route), contentPost);
             ReasonPhrase = response.ReasonPhrase;
             hasPendingRequest = false;
             if (response.IsSuccessStatusCode)

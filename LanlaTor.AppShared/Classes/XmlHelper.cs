@@ -25,12 +25,10 @@ namespace LanlaTor.AppShared.Classes
 
         public static T Deserialize<T>(string xmlString)
         {
-            T result;
             // Null, empty or whitespace input returns default(T) without parsing.
             if (string.IsNullOrWhiteSpace(xmlString))
             {
-                result = default(T);
-                return result;
+                return default(T);
             }
             using (StringReader reader = new StringReader(xmlString))
             {
@@ -44,10 +42,9 @@ namespace LanlaTor.AppShared.Classes
                 using (XmlReader xmlReader = XmlReader.Create(reader, settings))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(T));
-                    result = (T)serializer.Deserialize(xmlReader);
+                    return (T)serializer.Deserialize(xmlReader);
                 }
             }
-            return result;
         }
     }
 }

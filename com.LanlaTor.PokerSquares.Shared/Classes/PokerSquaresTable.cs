@@ -120,6 +120,6 @@ namespace com.LanlaTor.PokerSquares.Shared.Classes
         /// This is the share of the 25 cells that are filled, from 0.0 to 1.0, for example 10 cards
         /// gives 0.4.
         /// </summary>
-        public double TableProgress { get { return (double)this.m_Table.Count(x => x != null) / 25.0; } }
+        public double TableProgress { get { return this.m_Table.Count(x => x != null) / 25.0; } }
     }
 }
