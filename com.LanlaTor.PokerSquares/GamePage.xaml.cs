@@ -243,7 +243,7 @@ namespace com.LanlaTor.PokerSquares
             try
             {
                 Update();
-                if (Device.RuntimePlatform == "UWP")
+                if (Device.RuntimePlatform == Device.UWP)
                 {
                     RunUpdateTimer(true);
                 }
@@ -296,7 +296,7 @@ namespace com.LanlaTor.PokerSquares
         {
             try
             {
-                if (Device.RuntimePlatform == "UWP")
+                if (Device.RuntimePlatform == Device.UWP)
                 {
                     RunUpdateTimer(false);
                 }
@@ -331,7 +331,7 @@ namespace com.LanlaTor.PokerSquares
 
                 Update();
 
-                if (Device.RuntimePlatform == "UWP")
+                if (Device.RuntimePlatform == Device.UWP)
                 {
                     RunUpdateTimer(true);
                 }

@@ -42,7 +42,7 @@ namespace com.LanlaTor.PokerSquares
 
                 Globals.Log.Log("MyGames", "Started");
 
-                if (Device.RuntimePlatform == "Android" || Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.Android || Device.RuntimePlatform == Device.iOS)
                 {
                     // Push identity is only registered once the user id is known; -1 means no
                     // user. The external id and the tag both carry the user id so the service can
@@ -125,7 +125,7 @@ namespace com.LanlaTor.PokerSquares
                     Update();
                 }
 
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     // On Android the banner is toggled off and on one second after the page
                     // appears. The delay runs on a background task and the toggle is posted back
@@ -142,7 +142,7 @@ namespace com.LanlaTor.PokerSquares
                     });
                 }
 
-                if (Device.RuntimePlatform == "UWP")
+                if (Device.RuntimePlatform == Device.UWP)
                 {
                     RunUpdateTimer(true);
                 }
@@ -158,7 +158,7 @@ namespace com.LanlaTor.PokerSquares
         {
             try
             {
-                if (Device.RuntimePlatform == "UWP")
+                if (Device.RuntimePlatform == Device.UWP)
                 {
                     RunUpdateTimer(false);
                 }
@@ -584,7 +584,7 @@ namespace com.LanlaTor.PokerSquares
                     }
                 }
 
-                if(Device.RuntimePlatform == "UWP")
+                if(Device.RuntimePlatform == Device.UWP)
                 {
                     UpdateWebViewAd();
                 }
@@ -1048,7 +1048,7 @@ namespace com.LanlaTor.PokerSquares
 
                 // A cancel button is passed only on iOS. Other platforms dismiss the action sheet
                 // without one, and the result then matches no item.
-                string cancel = Device.RuntimePlatform == "iOS" ? StringResources.MenuCancel : null;
+                string cancel = Device.RuntimePlatform == Device.iOS ? StringResources.MenuCancel : null;
                 string action = await DisplayActionSheet(null, cancel, null, menuItems.ToArray());
 
 
@@ -1092,7 +1092,7 @@ namespace com.LanlaTor.PokerSquares
                 menuItems.Add(StringResources.GameTypeClassic);
                 menuItems.Add(StringResources.GameTypeBattle);
 
-                string cancel = Device.RuntimePlatform == "iOS" ? StringResources.MenuCancel : null;
+                string cancel = Device.RuntimePlatform == Device.iOS ? StringResources.MenuCancel : null;
                 string action = await DisplayActionSheet(StringResources.MenuSelectGameType, cancel, null, menuItems.ToArray());
 
 
@@ -1120,7 +1120,7 @@ namespace com.LanlaTor.PokerSquares
                 menuItems.Add(StringResources.MenuInvitaionByEmail);
                 menuItems.Add(StringResources.MenuPlayWithBot);
 
-                cancel = Device.RuntimePlatform == "iOS" ? StringResources.MenuCancel : null;
+                cancel = Device.RuntimePlatform == Device.iOS ? StringResources.MenuCancel : null;
                 action = await DisplayActionSheet(StringResources.MenuInvitation, cancel, null, menuItems.ToArray());
 
 
@@ -1165,7 +1165,7 @@ namespace com.LanlaTor.PokerSquares
                 menuItems.Add(StringResources.InvitationAccept);
                 menuItems.Add(StringResources.InvitationDecline);
 
-                string cancel = Device.RuntimePlatform == "iOS" ? StringResources.MenuCancel : null;
+                string cancel = Device.RuntimePlatform == Device.iOS ? StringResources.MenuCancel : null;
                 string action = await DisplayActionSheet(StringResources.MenuInvitation, cancel, null, menuItems.ToArray());
 
                 // The request is built before the choice is known. It is sent only for accept or
@@ -1198,7 +1198,7 @@ namespace com.LanlaTor.PokerSquares
                 List<string> menuItems = new List<string>();
                 menuItems.Add(StringResources.InvitationRemove);                
 
-                string cancel = Device.RuntimePlatform == "iOS" ? StringResources.MenuCancel : null;
+                string cancel = Device.RuntimePlatform == Device.iOS ? StringResources.MenuCancel : null;
                 string action = await DisplayActionSheet(StringResources.MenuInvitation, cancel, null, menuItems.ToArray());
 
 

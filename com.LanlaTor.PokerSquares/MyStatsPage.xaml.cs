@@ -57,7 +57,7 @@ namespace com.LanlaTor.PokerSquares
             try
             {
                 //adMobView fails to load ad on android device, this is a tricky way to reload it manually
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     // The wait runs off the UI thread; only the visibility toggle is marshalled
                     // back, since views may only be touched on the main thread.

@@ -144,7 +144,7 @@ namespace com.LanlaTor.PokerSquares.Classes
 
         public static string GetImage(string imageName)
         {
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 // UWP keeps images under an Images folder, while other platforms resolve the bare
                 // name.
@@ -159,7 +159,7 @@ namespace com.LanlaTor.PokerSquares.Classes
             // "Size110_Backside.png".
             var filename = $"Size{Globals.CardActualSize}_{cardName}";
 
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 return $"Images/{filename}";
             }
