@@ -4,7 +4,7 @@ using Xunit;
 
 namespace PokerSquares.Tests
 {
-    /// <summary>The login, account, menu and statistics jobs, each run from the start.</summary>
+    /// <summary>Login, account, menu and statistics, each case run from the start.</summary>
     public class AccountTests
     {
         [Fact]

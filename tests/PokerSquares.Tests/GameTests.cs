@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PokerSquares.Tests
 {
-    /// <summary>The game jobs, each run from the start.</summary>
+    /// <summary>What a player does in a game, each case run from the start.</summary>
     public class GameTests
     {
         /// <summary>Answers the one-time how-to-play hint when it is up.</summary>
